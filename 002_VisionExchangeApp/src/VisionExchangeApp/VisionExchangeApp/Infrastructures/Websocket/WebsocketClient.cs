@@ -1,0 +1,124 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using WebSocket4Net;
+
+namespace VisionExchangeApp.Infrastructures.Websocket
+{
+    using SuperSocket.ClientEngine;
+
+    public class WebsocketClient : IWebsocketClient
+    {
+        private readonly ManualResetEvent _openCompleted = new ManualResetEvent(false);
+        private readonly ManualResetEvent _closeCompleted = new ManualResetEvent(false);
+
+        private WebSocket _socket;
+
+        #region IWebsocketClient
+        
+        public event EventHandler<WebsocketClientOpenedEventArgs> Opened;
+
+        public event EventHandler<WebsocketClientClosedEventArgs> Closed;
+
+        public event EventHandler<WebsocketClientMessageReceivedEventArgs> MessageReceived;
+
+        public event EventHandler<WebsocketClientFailedEventArgs> Failed;
+
+        public Task OpenTaskAsync(string uri)
+        {
+            if (_socket == null)
+            {
+                _socket = new WebSocket(uri);
+                _socket.Opened += OnWebsocketOpened;
+                _socket.Closed += OnWebsocketClosed;
+                _socket.Error += OnWebsocketError;
+                _socket.MessageReceived += OnWebsocketMessageReceived;
+            }
+
+            return Task.Factory.StartNew(() =>
+            {
+                try
+                {
+                    _openCompleted.Reset();
+                    _socket.Open();
+                    _openCompleted.WaitOne();
+                }
+                catch (Exception e)
+                {
+                    _socket.Dispose();
+                    _socket = null;
+                    
+                    Failed?.Invoke(this, new WebsocketClientFailedEventArgs(e));
+                    
+                    throw new Exception($"Connection open failed. ({e.Message})");
+                }
+                if (_socket.State != WebSocketState.Open)
+                {
+                    _socket.Dispose();
+                    _socket = null;
+
+                    throw new Exception($"Connection open failed.");
+                }
+            });
+        }
+
+        public Task CloseTaskAsync()
+        {
+            return Task.Factory.StartNew(() =>
+            {
+                if (_socket != null)
+                {
+                    if (_socket.State == WebSocketState.Open)
+                    {
+                        _closeCompleted.Reset();
+                        _socket.Close();
+                        _closeCompleted.WaitOne();
+                    }
+                    _socket.Dispose();
+                    _socket = null;
+                }
+            });
+        }
+
+        public Task SendTaskAsync(string message)
+        {
+            return Task.Factory.StartNew(() =>
+            {
+                if (_socket.State != WebSocketState.Open)
+                {
+                    throw new Exception("Connection is not open.");
+                }
+                _socket.Send(message);
+            });
+        }
+        
+        #endregion
+
+        private void OnWebsocketError(object sender, ErrorEventArgs e)
+        {
+            _openCompleted.Set();
+            _closeCompleted.Set();
+            
+            Failed?.Invoke(this, new WebsocketClientFailedEventArgs(e.Exception));
+        }
+
+        private void OnWebsocketOpened(object sender, EventArgs e)
+        {
+            _openCompleted.Set();
+            
+            Opened?.Invoke(this, new WebsocketClientOpenedEventArgs());
+        }
+
+        private void OnWebsocketClosed(object sender, EventArgs e)
+        {
+            _closeCompleted.Set();
+            
+            Closed?.Invoke(this, new WebsocketClientClosedEventArgs());
+        }
+
+        private void OnWebsocketMessageReceived(object sender, MessageReceivedEventArgs e)
+        {
+            MessageReceived?.Invoke(this, new WebsocketClientMessageReceivedEventArgs(e.Message));
+        }
+    }
+}
