@@ -39,6 +39,7 @@ namespace VisionExchangeApp.Infrastractures.Codec
 		}
 		public void PublishIFrame()
 		{
+			_keyFrameRequest = true;
 		}
 
 		public void PushVideoData(IntPtr data, int dataLength, UInt64 timestamp)

@@ -18,12 +18,19 @@ namespace VisionExchangeApp.Infrastructures.FileSystem
 
     public class Folder : IFolder
     {
+        private string _path;
+
         public Folder(string path)
         {
+            _path = path;
         }
 
         public void Save(Stream stream, string name)
         {
+            Directory.CreateDirectory(_path);
+
+            using var file = new FileStream(Path.Combine(_path, name), FileMode.Create);
+            stream.CopyTo(file);
         }
     }
 

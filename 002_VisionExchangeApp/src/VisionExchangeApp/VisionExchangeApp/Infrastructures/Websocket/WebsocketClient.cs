@@ -12,6 +12,9 @@ namespace VisionExchangeApp.Infrastructures.Websocket
         private readonly ManualResetEvent _openCompleted = new ManualResetEvent(false);
         private readonly ManualResetEvent _closeCompleted = new ManualResetEvent(false);
 
+        private static readonly TimeSpan OpenTimeout = TimeSpan.FromSeconds(2);
+        private const int OpenAttempts = 3;
+
         private WebSocket _socket;
 
         #region IWebsocketClient
@@ -24,7 +27,23 @@ namespace VisionExchangeApp.Infrastructures.Websocket
 
         public event EventHandler<WebsocketClientFailedEventArgs> Failed;
 
-        public Task OpenTaskAsync(string uri)
+        public async Task OpenTaskAsync(string uri)
+        {
+            // WebSocket4Net misses a connect that the OS completes at once and never opens: give up on that socket, open a new one.
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    await OpenOnceTaskAsync(uri);
+                    return;
+                }
+                catch (Exception) when (attempt < OpenAttempts)
+                {
+                }
+            }
+        }
+
+        private Task OpenOnceTaskAsync(string uri)
         {
             if (_socket == null)
             {
@@ -41,10 +60,14 @@ namespace VisionExchangeApp.Infrastructures.Websocket
                 {
                     _openCompleted.Reset();
                     _socket.Open();
-                    _openCompleted.WaitOne();
+                    if (!_openCompleted.WaitOne(OpenTimeout))
+                    {
+                        throw new TimeoutException();
+                    }
                 }
                 catch (Exception e)
                 {
+                    _socket.Closed -= OnWebsocketClosed;
                     _socket.Dispose();
                     _socket = null;
                     

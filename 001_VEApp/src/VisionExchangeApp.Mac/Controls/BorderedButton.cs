@@ -1,0 +1,10 @@
+using AppKit;
+using Foundation;
+
+namespace VisionExchangeApp.Controls
+{
+	[Register("BorderedButton")]
+	public class BorderedButton : NSButton
+	{
+	}
+}

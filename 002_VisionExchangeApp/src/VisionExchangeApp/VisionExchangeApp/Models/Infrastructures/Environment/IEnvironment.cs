@@ -1,0 +1,7 @@
+namespace VisionExchangeApp.Models.Infrastructures.Environment
+{
+    public interface IEnvironment
+    {
+        string UserName { get; }
+    }
+}

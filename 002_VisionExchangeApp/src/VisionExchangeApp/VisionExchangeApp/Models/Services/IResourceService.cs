@@ -1,0 +1,7 @@
+namespace VisionExchangeApp.Models.Services
+{
+    public interface IResourceService
+    {
+        string GetString(string key);
+    }
+}

@@ -1,0 +1,7 @@
+namespace VisionExchangeApp.Services.Network
+{
+    public interface INetworkService
+    {
+        bool GetIsNetworkAvailable();
+    }
+}

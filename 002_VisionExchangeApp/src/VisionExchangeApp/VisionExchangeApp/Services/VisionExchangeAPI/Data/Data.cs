@@ -1,0 +1,43 @@
+using Reactive.Bindings;
+
+namespace VisionExchangeApp.Services.VisionExchangeAPI.Data
+{
+    public enum SystemType
+    {
+        VE1,
+        VE2
+    }
+
+    public enum UserPermission
+    {
+        WebBrowsing,
+        ScreenShareStart
+    }
+
+    public enum SnapshotDownloadState
+    {
+        Waiting,
+        Downloading,
+        Finished,
+        Failed
+    }
+
+    public class SystemInfo
+    {
+        public string DeviceName { get; set; }
+        public string SoftwareVersion { get; set; }
+        public SystemType SystemType { get; set; }
+    }
+
+    public class Panel
+    {
+        public string Id { get; set; }
+    }
+
+    public class Snapshot
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public ReactiveProperty<SnapshotDownloadState> State { get; } = new ReactiveProperty<SnapshotDownloadState>();
+    }
+}

@@ -1,0 +1,106 @@
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using CoreMedia;
+using CoreVideo;
+using Foundation;
+using VideoToolbox;
+using VisionExchangeApp.Infrastractures.Codec;
+using VisionExchangeApp.Infrastructures.Codec;
+using VisionExchangeApp.Infrastructures.Rtp;
+using VisionExchangeApp.Infrastructures.Websocket;
+using VisionExchangeApp.Models.ScreenMirroringService;
+using VisionExchangeApp.Models.Services.Mirroring;
+using VisionExchangeApp.Models.System;
+using VisionExchangeApp.Services.VisionExchangeAPI;
+using VisionExchangeDevice;
+using Xunit;
+
+namespace VisionExchangeApp.Tests
+{
+    public class MirroringTests
+    {
+        private const string Address = "127.0.0.31";
+
+        public MirroringTests() => ObjCRuntime.NativeStandIns.Install(typeof(ScreenEncoder).Assembly);
+
+        private static MirroringServiceSetting Setting(string token, string address = Address) =>
+            new MirroringServiceSetting { IPAddress = address, AccessToken = token, DeviceName = "Mac", DeviceType = "Mac", ForceSwCodec = true };
+
+        private static async Task<(Device, IVisionExchangeService)> SignInAsync()
+        {
+            var device = await Device.StartAsync(new DeviceOptions { Address = Address });
+            var ve = DIContainer.Resolve<IVisionExchangeService>();
+            await ve.SignInTaskAsync(Address, device.Options.Passcode, null);
+            return (device, ve);
+        }
+
+        [Fact]
+        public async Task MirrorsTheScreenToTheDeviceOverRtp()
+        {
+            var (device, ve) = await SignInAsync();
+            var mirroring = DIContainer.Resolve<IScreenMirroringService>();
+            Assert.Equal(ScreenMirroringResult.Succeeded, await mirroring.StartTaskAsync(Setting(ve.AccessToken)));
+            await ve.ShowContentOnPanel(mirroring.GetServiceId(), mirroring.GetSessionId(), "2", true);
+            await Task.Delay(2000);
+            await mirroring.StopTaskAsync();
+            await ve.Close();
+            await device.StopAsync();
+
+            Assert.Contains(device.Lines, l => l.StartsWith($"panel 2: session {mirroring.GetSessionId()} ") && l.EndsWith("full screen"));
+            var counts = Regex.Match(device.Lines.Last(l => l.Contains(" stopped: ")), @"(\d+) RTP packets, (\d+) frames, (\d+) key frames");
+            Assert.True(int.Parse(counts.Groups[2].Value) >= 30);
+            Assert.True(int.Parse(counts.Groups[1].Value) > int.Parse(counts.Groups[2].Value));
+            Assert.Equal("2", counts.Groups[3].Value);
+        }
+
+        [Fact]
+        public void ConvertsAvccToAnnexBWithParameterSetsBeforeKeyFramesAndNoSei()
+        {
+            var frames = new List<byte[]>();
+            var encoder = VTCompressionSession.Create(64, 36, CMVideoCodecType.H264, (f, s, i, sample) =>
+            {
+                var (data, length, _) = BitstreamConverter.ConvertAvccToAnnexB(sample);
+                var bytes = new byte[length];
+                Marshal.Copy(data, bytes, 0, length);
+                frames.Add(bytes);
+            }, new VTVideoEncoderSpecification { EnableHardwareAcceleratedVideoEncoder = false }, null);
+            using var pixels = new CVPixelBuffer(64, 36, CVPixelFormatType.CV32ARGB, null);
+            foreach (var options in new[] { null, null, new NSDictionary(VTEncodeFrameOptionKey.ForceKeyFrame, true) })
+                encoder.EncodeFrame(pixels, default, default, options, IntPtr.Zero, out _);
+
+            string Types(byte[] f) => string.Join(",", Regex.Split(Convert.ToHexString(f), "(?<=^(?:..)*)00000001").Skip(1)
+                .Select(n => Convert.ToInt32(n[..2], 16) & 0x1F));
+            Assert.Equal(new[] { "7,8,5", "1", "7,8,5" }, frames.Select(Types));
+        }
+
+        [Fact]
+        public async Task ReportsFailedStartsAndLostConnectionsThroughItsState()
+        {
+            var service = new ScreenMirroringService(new WebsocketClient(), new ScreenEncoder(), new SpeakerEncoder(), new RtpTransmitter());
+            var states = new List<ScreenMirroringServiceState>();
+            service.StateChanged += (s, e) => states.Add(service.State);
+            await service.StopTaskAsync();
+            Assert.Equal(ScreenMirroringResult.Failed, await service.StartTaskAsync(Setting("none", "127.0.0.33")));
+            await service.StopTaskAsync();
+
+            var (device, ve) = await SignInAsync();
+            try
+            {
+                Assert.Equal(ScreenMirroringResult.Failed, await service.StartTaskAsync(Setting("wrong")));
+                await service.StopTaskAsync();
+                Assert.Equal(ScreenMirroringResult.Succeeded, await service.StartTaskAsync(Setting(ve.AccessToken)));
+                await Task.Delay(300);
+                device.Drop();
+                for (var i = 0; i < 50 && service.State != ScreenMirroringServiceState.Error; i++) await Task.Delay(100);
+                Assert.Equal(ScreenMirroringServiceState.Error, service.State);
+                await service.StopTaskAsync();
+            }
+            finally
+            {
+                await device.StopAsync();
+            }
+            Assert.Equal("Error,Ready,Error,Ready,InProgress,Error,Ready", string.Join(",", states));
+            Assert.Contains("mirroring start: refused", device.Lines);
+        }
+    }
+}
