@@ -70,14 +70,14 @@ public class PageTests : IClassFixture<PageFixture>
             Click(ConsoleHost.Front switch { ControlPageCalloutController => "VideoConfBtn", SettingPageController or EULAPageController => "BackAction:", _ => "SignOutAction:" });
     }
 
-    static string SignIn(string address = R51, string passcode = "1234")
+    static string SignIn(string address = R51, string passcode = "1234", string error = null)
     {
         Home();
         if (address.Contains('(')) Assert.True(Until(() => Items().Contains(address)), address + " not offered");
         Run("type IPAddress " + address);
         Run("type Passcode " + passcode);
         Click("SignInAction:");
-        ConsoleHost.WaitFor(() => ConsoleHost.Front is not SignInPageController, 1000);
+        Assert.True(error == null ? ConsoleHost.WaitFor(() => ConsoleHost.Front is not SignInPageController) : Until(() => Show().Contains(Error(error))), error);
         return Show();
     }
 
@@ -93,6 +93,7 @@ public class PageTests : IClassFixture<PageFixture>
 
     static void Link(string state) => Process.Start("ip", "link set ve0 " + state).WaitForExit();
     static JsonNode Saved() => JsonNode.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("HOME") + "/Library/Sony/VEApp/Vision_Exchange_App_Settings.json"));
+
     void Snapshots(params string[] names)
     {
         Array.ForEach(Directory.GetFiles(f.Snapshots), File.Delete);
@@ -104,12 +105,10 @@ public class PageTests : IClassFixture<PageFixture>
         }
     }
 
-    string Listed(string action)
+    static string Listed(string action)
     {
         Click(action);
-        var ok = Until(() => Show().Contains("ShowActivityIndicator = False"));
-        if (!ok) File.WriteAllText("/tmp/pool.txt", $"threads {ThreadPool.ThreadCount} pending {ThreadPool.PendingWorkItemCount} proc {Process.GetCurrentProcess().Threads.Count}\n" + string.Join("\n", f.Room51.Lines));
-        Assert.True(ok);
+        Assert.True(Until(() => Show().Contains("ShowActivityIndicator = False")));
         return Show();
     }
 
@@ -163,12 +162,12 @@ public class PageTests : IClassFixture<PageFixture>
     [Fact]
     public void SignInShowsWhyItFailed()
     {
-        Assert.Contains(Error("The IP address is not valid."), SignIn("not-an-address"));
-        Assert.Contains(Error("The passcode is incorrect."), SignIn(R51, "4321"));
-        try { Settings("wrong"); Assert.Contains(Error("The user token was refused by the device."), SignIn()); }
+        SignIn("not-an-address", error: "The IP address is not valid.");
+        SignIn(R51, "4321", "The passcode is incorrect.");
+        try { Settings("wrong"); SignIn(error: "The user token was refused by the device."); }
         finally { Settings(null); }
         Link("down");
-        try { Assert.Contains(Error("No network connection. Check the network settings of this Mac."), SignIn()); }
+        try { SignIn(error: "No network connection. Check the network settings of this Mac."); }
         finally { Link("up"); }
     }
 

@@ -115,6 +115,7 @@ namespace VisionExchangeApp.Infrastractures.Codec
 					_height = (int)(_displayRect.Size.Height);
 				}
 				CreateEncoder();
+				_isActive = true;
 				_encoderTask = Task.Factory.StartNew(CaptureScreenLoop);
 			});
 		}
@@ -156,7 +157,6 @@ namespace VisionExchangeApp.Infrastractures.Codec
 		private void CaptureScreenLoop()
 		{
 			long frameNumber = 0;
-			_isActive = true;
 			double frameRateCounter = 0;
 			while (_isActive)
 			{

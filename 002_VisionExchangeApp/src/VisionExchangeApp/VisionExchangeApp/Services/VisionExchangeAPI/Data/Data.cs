@@ -1,3 +1,4 @@
+using System.Reactive.Concurrency;
 using Reactive.Bindings;
 
 namespace VisionExchangeApp.Services.VisionExchangeAPI.Data
@@ -38,6 +39,7 @@ namespace VisionExchangeApp.Services.VisionExchangeAPI.Data
     {
         public string Id { get; set; }
         public string Name { get; set; }
-        public ReactiveProperty<SnapshotDownloadState> State { get; } = new ReactiveProperty<SnapshotDownloadState>();
+        // Raised on the downloading thread, in order: the Download page reads each state as it changes.
+        public ReactiveProperty<SnapshotDownloadState> State { get; } = new ReactiveProperty<SnapshotDownloadState>(ImmediateScheduler.Instance);
     }
 }
