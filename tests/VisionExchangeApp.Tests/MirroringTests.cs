@@ -8,6 +8,7 @@ using VisionExchangeApp.Infrastractures.Codec;
 using VisionExchangeApp.Infrastructures.Codec;
 using VisionExchangeApp.Infrastructures.Rtp;
 using VisionExchangeApp.Infrastructures.Websocket;
+using VisionExchangeApp.Models.Infrastructures.Codec;
 using VisionExchangeApp.Models.ScreenMirroringService;
 using VisionExchangeApp.Models.Services.Mirroring;
 using VisionExchangeApp.Models.System;
@@ -101,6 +102,42 @@ namespace VisionExchangeApp.Tests
             }
             Assert.Equal("Error,Ready,Error,Ready,InProgress,Error,Ready", string.Join(",", states));
             Assert.Contains("mirroring start: refused", device.Lines);
+        }
+
+        [Fact]
+        public async Task HandsTheDeviceRatesTheCodecChoiceAndKeyFrameRequestsToTheEncoder()
+        {
+            var (device, ve) = await SignInAsync();
+            var encoder = new EncoderSpy();
+            var service = new ScreenMirroringService(new WebsocketClient(), encoder, new SpeakerEncoder(), new RtpTransmitter());
+            try
+            {
+                Assert.Equal(ScreenMirroringResult.Succeeded, await service.StartTaskAsync(Setting(ve.AccessToken)));
+                await Mirroring.RequestKeyFrameAsync(device);
+                for (var i = 0; i < 50 && encoder.KeyFrames < 2; i++) await Task.Delay(100);
+                Assert.Equal((4000000, 30, true, 2), (encoder.Setting.BitRate, encoder.Setting.FrameRate, encoder.Setting.ForceUseSWCodec, encoder.KeyFrames));
+                await service.StopTaskAsync();
+            }
+            finally
+            {
+                await ve.Close();
+                await device.StopAsync();
+            }
+        }
+
+        private class EncoderSpy : IScreenEncoder
+        {
+            public VideoEncoderSetting Setting;
+            public int KeyFrames;
+            public event EventHandler<ScreenStateChangedEventArgs> ScreenStateChanged;
+            public event EventHandler<VideoDataEncodedEventArgs> Encoded;
+            public void PublishIFrame() => Interlocked.Increment(ref KeyFrames);
+            public void PushVideoData(IntPtr data, int dataLength, ulong timestamp) { }
+            public void SetScreen(string screenId) { }
+            public Task<bool> CheckPermissionTaskAsync() => Task.FromResult(true);
+            public Task StartTaskAsync(VideoEncoderSetting setting) { Setting = setting; return Task.CompletedTask; }
+            public Task StopTaskAsync() => Task.CompletedTask;
+            public void Update(VideoEncoderSetting setting) { }
         }
     }
 }

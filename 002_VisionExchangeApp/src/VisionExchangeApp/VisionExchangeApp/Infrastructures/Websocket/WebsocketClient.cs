@@ -67,22 +67,32 @@ namespace VisionExchangeApp.Infrastructures.Websocket
                 }
                 catch (Exception e)
                 {
-                    _socket.Closed -= OnWebsocketClosed;
-                    _socket.Dispose();
-                    _socket = null;
+                    DropSocket();
                     
-                    Failed?.Invoke(this, new WebsocketClientFailedEventArgs(e));
+                    if (e is not TimeoutException)
+                    {
+                        Failed?.Invoke(this, new WebsocketClientFailedEventArgs(e));
+                    }
                     
                     throw new Exception($"Connection open failed. ({e.Message})");
                 }
                 if (_socket.State != WebSocketState.Open)
                 {
-                    _socket.Dispose();
-                    _socket = null;
+                    DropSocket();
 
                     throw new Exception($"Connection open failed.");
                 }
             });
+        }
+
+        private void DropSocket()
+        {
+            _socket.Opened -= OnWebsocketOpened;
+            _socket.Closed -= OnWebsocketClosed;
+            _socket.Error -= OnWebsocketError;
+            _socket.MessageReceived -= OnWebsocketMessageReceived;
+            _socket.Dispose();
+            _socket = null;
         }
 
         public Task CloseTaskAsync()
