@@ -115,7 +115,9 @@ public class PageTests : IClassFixture<PageFixture>
     static void Mirror(Device device)
     {
         device.Lines.Clear();
-        Click("MirroringAction:", "MirrorSwitch");
+        Click("MirroringAction:");
+        Thread.Sleep(1000); // the page hooks up its switch once the device has listed its panels, as a user waits for the page
+        Click("MirrorSwitch");
         Printed(device, @"^mirroring session \S+: \d+ RTP packets, [1-9]\d* frames");
     }
 
