@@ -97,6 +97,7 @@ public class PageTests : IClassFixture<PageFixture>
     void Snapshots(params string[] names)
     {
         Array.ForEach(Directory.GetFiles(f.Snapshots), File.Delete);
+        Directory.CreateDirectory(Pictures);
         foreach (var name in names)
         {
             File.WriteAllText(Path.Combine(f.Snapshots, name), name);
