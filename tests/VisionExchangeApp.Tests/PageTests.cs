@@ -81,13 +81,13 @@ public class PageTests : IClassFixture<PageFixture>
         return Show();
     }
 
-    static void Settings(string token, string command = "show")
+    static void Settings(string token, params string[] commands)
     {
         Home();
         Click("SettingsAction:");
         if (Show().Contains("UserAuthSwitch: SwitchControl on") != (token != null)) Click("UserAuthSwitch");
         Run("type UserAuthToken " + token);
-        Run(command);
+        Array.ForEach(commands, c => Run(c));
         Click("BackAction:");
     }
 
@@ -182,11 +182,13 @@ public class PageTests : IClassFixture<PageFixture>
         f.Room51.Lines.Clear();
         try
         {
-            Settings("secret", "type DeviceName Mac of the page tests, over 32 characters");
+            Settings("secret", "type DeviceName Mac of the page tests, over 32 characters", "click HardwareAccelSwitch");
+            var saved = Saved();
+            Assert.Equal((true, "secret", false), ((bool)saved["AuthenticationTokenEnabled"], (string)saved["UserAuthenticationToken"], (bool)saved["HardwareAccelerationEnabled"]));
             Has(SignIn(), "StateLabel: NSTextField \"Mac of the page tests, over 32 c@Room 51\"", Menu(true, false)[2]);
             Assert.Contains("sign-in from Mac of the page tests, over 32 c with user token: accepted, WebBrowsing", f.Room51.Lines);
         }
-        finally { Settings(null); }
+        finally { Settings(null, "click HardwareAccelSwitch"); }
     }
 
     [Fact]

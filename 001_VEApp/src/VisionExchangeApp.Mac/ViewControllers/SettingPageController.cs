@@ -98,6 +98,7 @@ namespace VisionExchangeApp.ViewControllers
 			SettingService.Settings.AuthenticationTokenEnabled = UserAuthSwitch.IsOn;
 			SettingService.Settings.HardwareAccelerationEnabled = HardwareAccelSwitch.IsOn;
 			SettingService.Settings.UserAuthenticationToken = UserAuthToken.StringValue;
+			SettingService.Save ();
 			PerformSegue ("SignInPage", this);
 		}
 
