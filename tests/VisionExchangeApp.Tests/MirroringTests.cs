@@ -77,18 +77,21 @@ namespace VisionExchangeApp.Tests
         [Fact]
         public async Task ReportsFailedStartsAndLostConnectionsThroughItsState()
         {
-            var service = new ScreenMirroringService(new WebsocketClient(), new ScreenEncoder(), new SpeakerEncoder(), new RtpTransmitter());
+            var client = new WebsocketClient();
+            var failures = 0;
+            client.Failed += (s, e) => failures++;
+            var service = new ScreenMirroringService(client, new ScreenEncoder(), new SpeakerEncoder(), new RtpTransmitter());
             var states = new List<ScreenMirroringServiceState>();
             service.StateChanged += (s, e) => states.Add(service.State);
             await service.StopTaskAsync();
             Assert.Equal(ScreenMirroringResult.Failed, await service.StartTaskAsync(Setting("none", "127.0.0.33")));
+            Assert.Equal(1, failures);
             await service.StopTaskAsync();
 
             var (device, ve) = await SignInAsync();
             try
             {
                 Assert.Equal(ScreenMirroringResult.Failed, await service.StartTaskAsync(Setting("wrong")));
-                await service.StopTaskAsync();
                 Assert.Equal(ScreenMirroringResult.Succeeded, await service.StartTaskAsync(Setting(ve.AccessToken)));
                 await Task.Delay(300);
                 device.Drop();
@@ -100,7 +103,7 @@ namespace VisionExchangeApp.Tests
             {
                 await device.StopAsync();
             }
-            Assert.Equal("Error,Ready,Error,Ready,InProgress,Error,Ready", string.Join(",", states));
+            Assert.Equal("Error,Ready,Error,InProgress,Error,Ready", string.Join(",", states));
             Assert.Contains("mirroring start: refused", device.Lines);
         }
 

@@ -3,6 +3,8 @@ using System.Globalization;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using AppKit;
+using VisionExchangeApp.Models.ScreenMirroringService;
+using VisionExchangeApp.Models.Services.Mirroring;
 using VisionExchangeApp.ViewControllers;
 using VisionExchangeDevice;
 using Xunit;
@@ -288,13 +290,19 @@ public class PageTests : IClassFixture<PageFixture>
     }
 
     [Fact]
-    public void SleepStopsMirroring()
+    public async Task SleepStopsMirroring()
     {
         SignIn();
         Mirror(f.Room51);
         Run("sleep");
         Printed(f.Room51, "^mirroring session .+ stopped: ");
         Assert.True(Until(() => Show().Contains("MirrorSwitch: SwitchControl off")));
+        // after a failed start (the service stays in Error) the switch still starts a new session
+        var refused = new MirroringServiceSetting { IPAddress = "127.0.0.51", AccessToken = "wrong", DeviceName = "Mac", DeviceType = "Mac" };
+        Assert.Equal(ScreenMirroringResult.Failed, await DIContainer.Resolve<IScreenMirroringService>().StartTaskAsync(refused));
+        f.Room51.Lines.Clear();
+        Click("MirrorSwitch");
+        Printed(f.Room51, @"^mirroring session \S+: \d+ RTP packets");
     }
 
     [Fact]

@@ -108,7 +108,7 @@ namespace VisionExchangeApp.ViewControllers
 
         private async void StartMirroring()
         {
-			if (ScreenMirroringService.State == ScreenMirroringServiceState.Ready)
+			if (ScreenMirroringService.State != ScreenMirroringServiceState.InProgress)
 			{
 				var deviceName = ConfigurationService.Get<string>("DeviceName");
 				var setting = new MirroringServiceSetting

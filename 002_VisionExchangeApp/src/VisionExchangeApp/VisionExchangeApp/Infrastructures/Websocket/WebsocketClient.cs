@@ -16,6 +16,7 @@ namespace VisionExchangeApp.Infrastructures.Websocket
         private const int OpenAttempts = 3;
 
         private WebSocket _socket;
+        private bool _opening;
 
         #region IWebsocketClient
         
@@ -30,15 +31,23 @@ namespace VisionExchangeApp.Infrastructures.Websocket
         public async Task OpenTaskAsync(string uri)
         {
             // WebSocket4Net misses a connect that the OS completes at once and never opens: give up on that socket, open a new one.
+            _opening = true;
             for (var attempt = 1; ; attempt++)
             {
                 try
                 {
                     await OpenOnceTaskAsync(uri);
+                    _opening = false;
                     return;
                 }
                 catch (Exception) when (attempt < OpenAttempts)
                 {
+                }
+                catch (Exception e)
+                {
+                    _opening = false;
+                    Failed?.Invoke(this, new WebsocketClientFailedEventArgs(e));
+                    throw;
                 }
             }
         }
@@ -68,11 +77,6 @@ namespace VisionExchangeApp.Infrastructures.Websocket
                 catch (Exception e)
                 {
                     DropSocket();
-                    
-                    if (e is not TimeoutException)
-                    {
-                        Failed?.Invoke(this, new WebsocketClientFailedEventArgs(e));
-                    }
                     
                     throw new Exception($"Connection open failed. ({e.Message})");
                 }
@@ -132,7 +136,8 @@ namespace VisionExchangeApp.Infrastructures.Websocket
             _openCompleted.Set();
             _closeCompleted.Set();
             
-            Failed?.Invoke(this, new WebsocketClientFailedEventArgs(e.Exception));
+            if (!_opening)
+                Failed?.Invoke(this, new WebsocketClientFailedEventArgs(e.Exception));
         }
 
         private void OnWebsocketOpened(object sender, EventArgs e)
