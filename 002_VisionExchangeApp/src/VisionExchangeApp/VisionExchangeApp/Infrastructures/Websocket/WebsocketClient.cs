@@ -133,10 +133,11 @@ namespace VisionExchangeApp.Infrastructures.Websocket
 
         private void OnWebsocketError(object sender, ErrorEventArgs e)
         {
+            var opening = _opening;
             _openCompleted.Set();
             _closeCompleted.Set();
             
-            if (!_opening)
+            if (!opening)
                 Failed?.Invoke(this, new WebsocketClientFailedEventArgs(e.Exception));
         }
 
