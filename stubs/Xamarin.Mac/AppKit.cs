@@ -109,6 +109,7 @@ namespace AppKit
 	{
 		NSView view;
 		internal XElement scene;
+		internal readonly Dictionary<string, NSView> bound = new Dictionary<string, NSView>();
 		public NSViewController() { }
 		public NSViewController(IntPtr handle) : base(handle) { }
 
@@ -223,7 +224,12 @@ namespace AppKit
 		public NSFont Font { get; set; } = NSFont.FromFontName(".AppleSystemUIFont", 13);
 		public NSFormatter Formatter { get; set; }
 		public event EventHandler Activated;
-		public virtual string StringValue { get => stringValue; set => stringValue = value ?? throw new ArgumentNullException(nameof(value)); }
+		public virtual string StringValue
+		{
+			get => stringValue;
+			set => stringValue = value == null ? throw new ArgumentNullException(nameof(value))
+				: Formatter == null ? value : Formatter.GetObjectValue(out var obj, value, out _) ? Formatter.StringFor(obj) : stringValue;
+		}
 
 		internal void SendAction()
 		{

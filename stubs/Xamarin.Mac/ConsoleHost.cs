@@ -198,6 +198,8 @@ namespace AppKit
 			Print($"== {c.View.Window?.Title} [{c.GetType().Name}]");
 			foreach (var p in c.GetType().GetProperties().Where(p => p.IsDefined(typeof(ExportAttribute))))
 				Print($"  {p.Name} = {p.GetValue(c)}");
+			foreach (var (id, view) in c.bound)
+				Print($"  {id}: {Describe(view)}");
 			foreach (var p in Outlets(c))
 			{
 				var o = p.GetValue(c);
@@ -214,7 +216,7 @@ namespace AppKit
 			if (o is NSSecureTextField secure) s.Append($" \"{new string('*', secure.StringValue.Length)}\"");
 			else if (o is NSTextField text) s.Append($" \"{text.StringValue}\"");
 			else if (o is NSButton button) s.Append($" \"{button.Title}\"");
-			if (o is NSView view && view.Hidden) s.Append(" hidden");
+			if (o is NSView view && Hidden(view)) s.Append(" hidden");
 			if (o is NSControl control && !control.Enabled) s.Append(" disabled");
 			if (o.GetType().GetProperty("IsOn") is PropertyInfo on && on.PropertyType == typeof(bool)) s.Append((bool)on.GetValue(o) ? " on" : " off");
 			else if (o is NSButton check && check.IsSwitch) s.Append(" " + check.State.ToString().ToLowerInvariant());
@@ -227,10 +229,8 @@ namespace AppKit
 		static void Click(NSViewController c, string name)
 		{
 			var target = Outlet(c, name) ?? Storyboard.Main.ControlFor(c, name);
-			var hidden = false;
-			for (var v = target as NSView; v != null; v = v.Superview) hidden |= v.Hidden;
 			if (target == null) Print($"{c.GetType().Name} has no outlet or action {name}");
-			else if (hidden) Print(name + " is hidden");
+			else if (target is NSView view && Hidden(view)) Print(name + " is hidden");
 			else if (target is NSControl control && !control.Enabled) Print(name + " is disabled");
 			else if (target is NSButton button) button.PerformClick(button);
 			else if (target is NSControl other) other.SendAction();
@@ -240,6 +240,8 @@ namespace AppKit
 				custom.MouseUp(new NSEvent());
 			}
 		}
+
+		internal static bool Hidden(NSView view) => view != null && (view.Hidden || Hidden(view.Superview));
 
 		internal static void ShowPage(NSViewController c)
 		{
@@ -391,8 +393,27 @@ namespace AppKit
 						button.segue = k;
 						button.owner = c;
 					}
+					else if (k.Name == "binding" && o is NSView view && d != null)
+						Bind(c, view, d, k);
 				}
 			return root;
+		}
+
+		static void Bind(NSViewController c, NSView view, NSObject source, XElement binding)
+		{
+			var key = A(binding, "keyPath").Replace("self.", "");
+			var name = A(binding, "name");
+			var negate = binding.Descendants("string").Any(s => s.Value == "NSNegateBoolean");
+			void Apply()
+			{
+				var value = source.GetType().GetProperty(key).GetValue(source);
+				if (name == "value") ((NSProgressIndicator)view).DoubleValue = Convert.ToDouble(value);
+				else if (name == "hidden") view.Hidden = (bool)value != negate;
+				else ((NSControl)view).Enabled = (bool)value != negate;
+			}
+			Apply();
+			source.changed += changed => { if (changed == key) Apply(); };
+			c.bound[A(binding.Parent.Parent, "id")] = view;
 		}
 
 		NSView Build(XElement e, Dictionary<string, NSObject> ids, List<(NSObject, XElement)> wires)
@@ -436,7 +457,7 @@ namespace AppKit
 		}
 
 		internal NSControl ControlFor(NSViewController c, string selector) =>
-			All(c.View).OfType<NSControl>().FirstOrDefault(x => x.action == selector);
+			All(c.View).OfType<NSControl>().Where(x => x.action == selector).OrderBy(ConsoleHost.Hidden).FirstOrDefault();
 
 		static IEnumerable<NSView> All(NSView v) => new[] { v }.Concat(v.Subviews.SelectMany(All));
 

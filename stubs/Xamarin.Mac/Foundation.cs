@@ -45,7 +45,8 @@ namespace Foundation
 		public void InvokeOnMainThread(Action action) => ConsoleHost.Invoke(action, true);
 		public void BeginInvokeOnMainThread(Action action) => ConsoleHost.Invoke(action, false);
 		public virtual void WillChangeValue(string forKey) { }
-		public virtual void DidChangeValue(string forKey) { }
+		public virtual void DidChangeValue(string forKey) => changed?.Invoke(forKey);
+		internal Action<string> changed;
 		public bool IsKindOfClass(ObjCRuntime.Class aClass) => aClass?.Type?.IsInstanceOfType(this) == true;
 	}
 
@@ -208,6 +209,8 @@ namespace Foundation
 			error = null;
 			return true;
 		}
+		public virtual string StringFor(NSObject value) => throw new InvalidOperationException($"{GetType().Name} must implement stringForObjectValue:");
+		public virtual bool GetObjectValue(out NSObject obj, string str, out NSString error) => throw new InvalidOperationException($"{GetType().Name} must implement getObjectValue:forString:errorDescription:");
 	}
 
 	public enum NSUrlSessionAuthChallengeDisposition : long { UseCredential, PerformDefaultHandling, CancelAuthenticationChallenge, RejectProtectionSpace }

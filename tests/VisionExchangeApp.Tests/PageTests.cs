@@ -69,7 +69,7 @@ public class PageTests : IClassFixture<PageFixture>
     internal static void Home()
     {
         for (var i = 0; i < 4 && !ConsoleHost.WaitFor(() => ConsoleHost.Front is SignInPageController, i * 2000); i++)
-            Click(ConsoleHost.Front switch { ControlPageCalloutController => "VideoConfBtn", SettingPageController or EULAPageController => "BackAction:", _ => "SignOutAction:" });
+            Click(ConsoleHost.Front switch { ControlPageCalloutController => "CalloutAction:", SettingPageController or EULAPageController => "BackAction:", _ => "SignOutAction:" });
     }
 
     static string SignIn(string address = R51, string passcode = "1234", string error = null)
@@ -209,7 +209,9 @@ public class PageTests : IClassFixture<PageFixture>
         foreach (var (state, callout, other) in new[] { ("Participants", false, false), ("Neutral", true, false), ("Whiteboard", true, true) })
         {
             Run("js ControlPage " + state);
-            Assert.Contains($"ShowCalloutButton = {callout}{NL}  ShowOtherToolbarButtons = {other}{NL}  EnableBackButton = True", Show());
+            Has(Show(), $"ShowCalloutButton = {callout}{NL}  ShowOtherToolbarButtons = {other}{NL}  EnableBackButton = True",
+                $"control-callout: NSButton \"Menu\"{(callout ? "" : " hidden")}{NL}", $"control-folder: NSButton \"Downloads Folder\"{(other ? "" : " hidden")}{NL}",
+                $"control-back: NSButton \"Back\"{NL}", "control-activity: NSProgressIndicator hidden");
         }
         Assert.Contains("WEB js window['VEApp'].sidemenu.transitionToMeetingPage();", Click("MenuAction:"));
         Run("js ControlPage Meeting");
@@ -217,7 +219,7 @@ public class PageTests : IClassFixture<PageFixture>
     }
 
     [Theory]
-    [InlineData("Meeting", "WhiteboardBtn ParticipantsBtn NotificationsBtn CloseSessBtn ShutdownBtn", "WhiteboardBtn", "sidemenu.openWhiteboard()")]
+    [InlineData("Meeting", "VideoConfBtn WhiteboardBtn ParticipantsBtn NotificationsBtn CloseSessBtn ShutdownBtn", "WhiteboardBtn", "sidemenu.openWhiteboard()")]
     [InlineData("Neutral", "ShutdownBtn", "ShutdownBtn", "sidemenu.shutdown()")]
     [InlineData("Contacts", "VcAdd VcRemove VcEdit", "VcEdit", "callPage.editContact()")]
     [InlineData("History", "VcAdd VcRemove", "VcAdd", "callPage.addContact()")]
@@ -228,7 +230,7 @@ public class PageTests : IClassFixture<PageFixture>
         Run("segue Callout");
         At<ControlPageCalloutController>();
         var callout = Show();
-        foreach (var b in "WhiteboardBtn ParticipantsBtn NotificationsBtn CloseSessBtn ShutdownBtn VcAdd VcRemove VcEdit".Split(' '))
+        foreach (var b in "VideoConfBtn WhiteboardBtn ParticipantsBtn NotificationsBtn CloseSessBtn ShutdownBtn VcAdd VcRemove VcEdit".Split(' '))
             Assert.True(shown.Split(' ').Contains(b) != Regex.IsMatch(callout, $"  {b}: NSButton \"[^\"]*\" hidden"), b);
         Assert.Contains($"ShowVideoConferencing = {state == "Meeting"}", callout);
         Assert.Contains($"WEB js window['VEApp'].{call};", Click(button));
@@ -246,7 +248,7 @@ public class PageTests : IClassFixture<PageFixture>
         Click("DownloadButton");
         Assert.True(Until(() => Show().Contains("DownloadProgressPercentage = 100")));
         var done = Show();
-        Assert.Contains("DownloadButton: NSButton \"Complete\"", done);
+        Has(done, "DownloadButton: NSButton \"Complete\"", $"download-progress: NSProgressIndicator value=100{NL}", "download-activity: NSProgressIndicator hidden");
         Assert.Equal(2, Regex.Matches(done, "image=icon_download_check.png").Count);
         Assert.Equal("p51-b.png", File.ReadAllText(Pictures + "p51-b.png"));
         var fresh = Listed("DownloadButton");
@@ -281,12 +283,14 @@ public class PageTests : IClassFixture<PageFixture>
         var device = panels == 2 ? f.Room51 : f.Room52;
         SignIn(panels == 2 ? R51 : R52);
         Mirror(device);
-        Has(Show(), $"ShowOptionsFor2Panels = {panels == 2}{NL}  ShowOptionsFor1Panel = {panels == 1}", "MirrorSwitch: SwitchControl on", "\"Mirroring is on\"");
+        Has(Show(), $"ShowOptionsFor2Panels = {panels == 2}{NL}  ShowOptionsFor1Panel = {panels == 1}", "MirrorSwitch: SwitchControl on", "\"Mirroring is on\"",
+            $"mirroring-1panel: NSView{(panels == 1 ? "" : " hidden")}{NL}", $"mirroring-2panels: NSView{(panels == 2 ? "" : " hidden")}{NL}");
         Click(action);
         Printed(device, $"^panel {panels}: session .+ shown {how}$");
         Click("MirrorSwitch");
         Printed(device, "^mirroring session .+ stopped: ");
         Assert.Contains("ShowQuickControls = False", Show());
+        Assert.Contains(action + " is hidden", Click(action));
     }
 
     [Fact]

@@ -13,5 +13,14 @@ namespace VisionExchangeApp.Controls
 			error = null;
 			return partialString.Length <= MaxLength;
 		}
+
+		public override string StringFor(NSObject value) => value?.ToString() ?? "";
+
+		public override bool GetObjectValue(out NSObject obj, string str, out NSString error)
+		{
+			obj = new NSString(str);
+			error = null;
+			return true;
+		}
 	}
 }
