@@ -1,5 +1,4 @@
-// Stand-in for the Sparkle update framework's SUUpdater: it records when a background update check was asked for.
-using System;
+// Stand-in for the Sparkle update framework's SUUpdater.
 using Foundation;
 
 namespace Sparkle
@@ -7,7 +6,6 @@ namespace Sparkle
 	public class SUUpdater : NSObject
 	{
 		public static SUUpdater SharedUpdater { get; } = new SUUpdater();
-		public DateTime? LastUpdateCheckDate { get; private set; }
-		public void CheckForUpdatesInBackground() => LastUpdateCheckDate = DateTime.Now;
+		public void CheckForUpdatesInBackground() { }
 	}
 }

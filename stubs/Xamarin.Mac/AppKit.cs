@@ -1,6 +1,5 @@
 // Stand-in for Xamarin.Mac's AppKit namespace: application, windows, view controllers, views and controls holding plain state.
 using System;
-using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -39,8 +38,7 @@ namespace AppKit
 
 		public void Terminate(NSObject sender)
 		{
-			Delegate?.WillTerminate(new NSNotification("NSApplicationWillTerminateNotification", this, null));
-			ConsoleHost.Terminated = true;
+			Delegate?.WillTerminate(new NSNotification(this, null));
 			if (ConsoleHost.Interactive) Environment.Exit(0);
 		}
 	}
@@ -52,9 +50,6 @@ namespace AppKit
 		internal bool popover;
 		public string Title { get => title; set { title = value; Announce(); } }
 		public bool CanBecomeMainWindow => !popover;
-		public bool IsVisible { get; private set; } = true;
-		public NSResponder FirstResponder { get; private set; }
-		public NSView ContentView => content?.View;
 
 		public NSViewController ContentViewController
 		{
@@ -67,18 +62,16 @@ namespace AppKit
 			}
 		}
 
-		public bool MakeFirstResponder(NSResponder aResponder) { FirstResponder = aResponder; return true; }
+		public bool MakeFirstResponder(NSResponder aResponder) => true;
 
 		public void MakeKeyAndOrderFront(NSObject sender)
 		{
-			IsVisible = true;
 			NSApplication.SharedApplication.KeyWindow = this;
 			ConsoleHost.Print($"== {title} [{content?.GetType().Name}]");
 		}
 
 		internal void Appear(NSViewController c)
 		{
-			c.ViewWillAppear();
 			appearing = c;
 			c.ViewDidAppear();
 			Announce();
@@ -94,14 +87,7 @@ namespace AppKit
 
 	public class NSStoryboardSegue : NSObject
 	{
-		public NSStoryboardSegue(string identifier, NSObject sourceController, NSObject destinationController)
-		{
-			Identifier = identifier;
-			SourceController = sourceController;
-			DestinationController = destinationController;
-		}
-		public string Identifier { get; }
-		public NSObject SourceController { get; }
+		public NSStoryboardSegue(NSObject destinationController) => DestinationController = destinationController;
 		public NSObject DestinationController { get; }
 	}
 
@@ -109,7 +95,6 @@ namespace AppKit
 	{
 		NSView view;
 		internal XElement scene;
-		public NSViewController() { }
 		public NSViewController(IntPtr handle) : base(handle) { }
 
 		public NSView View
@@ -123,12 +108,10 @@ namespace AppKit
 				}
 				return view;
 			}
-			set => view = value;
 		}
 
 		public virtual NSObject RepresentedObject { get; set; }
 		public virtual void ViewDidLoad() { }
-		public virtual void ViewWillAppear() { }
 		public virtual void ViewDidAppear() { }
 		public virtual void ViewWillDisappear() { }
 		public virtual void ViewDidDisappear() { }
@@ -145,12 +128,10 @@ namespace AppKit
 	{
 		readonly List<NSView> subviews = new List<NSView>();
 		internal NSWindow window;
-		internal CGPoint origin;
 		public NSView() { }
-		public NSView(IntPtr handle) : base(handle) { }
 		public NSView(CGRect frameRect) => Frame = frameRect;
-		public virtual CGRect Frame { get; set; }
-		public CGRect Bounds => new CGRect(origin.X, origin.Y, Frame.Width, Frame.Height);
+		public CGRect Frame { get; set; }
+		public CGRect Bounds => new CGRect(0, 0, Frame.Width, Frame.Height);
 		public NSView Superview { get; private set; }
 		public NSView[] Subviews => subviews.ToArray();
 		public NSWindow Window => window ?? Superview?.Window;
@@ -159,9 +140,9 @@ namespace AppKit
 		public bool WantsLayer { get => Layer != null; set => Layer = value ? Layer ?? new CALayer() : null; }
 		public bool TranslatesAutoresizingMaskIntoConstraints { get; set; } = true;
 		public bool AutoresizesSubviews { get; set; } = true;
-		public virtual CGSize FittingSize => Frame.Size;
-		public NSLayoutDimension WidthAnchor => new NSLayoutDimension(this, true);
-		public NSLayoutDimension HeightAnchor => new NSLayoutDimension(this, false);
+		public CGSize FittingSize => Frame.Size;
+		public NSLayoutDimension WidthAnchor => new NSLayoutDimension();
+		public NSLayoutDimension HeightAnchor => new NSLayoutDimension();
 
 		public virtual void AddSubview(NSView aView)
 		{
@@ -177,8 +158,7 @@ namespace AppKit
 		}
 
 		public void SetFrameSize(CGSize newSize) => Frame = new CGRect(Frame.X, Frame.Y, newSize.Width, newSize.Height);
-		public void ScrollPoint(CGPoint aPoint) { if (Superview is NSClipView clip) clip.origin = aPoint; }
-		public virtual void MouseDown(NSEvent theEvent) { }
+		public void ScrollPoint(CGPoint aPoint) { }
 		public virtual void MouseUp(NSEvent theEvent) { }
 		public virtual void RightMouseDown(NSEvent theEvent) { }
 		public virtual bool PerformDragOperation(NSDraggingInfo sender) => false;
@@ -186,29 +166,12 @@ namespace AppKit
 
 	public class NSLayoutDimension : NSObject
 	{
-		readonly NSView view;
-		readonly bool width;
-		internal NSLayoutDimension(NSView view, bool width) { this.view = view; this.width = width; }
-		public NSLayoutConstraint ConstraintEqualToConstant(nfloat constant) => new NSLayoutConstraint(view, width, constant);
+		public NSLayoutConstraint ConstraintEqualToConstant(nfloat constant) => new NSLayoutConstraint();
 	}
 
 	public class NSLayoutConstraint : NSObject
 	{
-		readonly NSView view;
-		readonly bool width;
-		readonly nfloat constant;
-		bool active;
-		internal NSLayoutConstraint(NSView view, bool width, nfloat constant) { this.view = view; this.width = width; this.constant = constant; }
-
-		public bool Active
-		{
-			get => active;
-			set
-			{
-				active = value;
-				if (value) view.SetFrameSize(width ? new CGSize(constant, view.Frame.Height) : new CGSize(view.Frame.Width, constant));
-			}
-		}
+		public bool Active { get; set; }
 	}
 
 	public class NSControl : NSView
@@ -217,7 +180,6 @@ namespace AppKit
 		internal NSObject target;
 		internal string action;
 		public NSControl() { }
-		public NSControl(IntPtr handle) : base(handle) { }
 		public NSControl(CGRect frameRect) : base(frameRect) { }
 		public bool Enabled { get; set; } = true;
 		public NSFont Font { get; set; } = NSFont.FromFontName(".AppleSystemUIFont", 13);
@@ -232,12 +194,11 @@ namespace AppKit
 		}
 	}
 
-	public enum NSFocusRingType : ulong { Default, None, Exterior }
+	public enum NSFocusRingType : ulong { None = 1 }
 
 	public class NSTextField : NSControl
 	{
 		public NSTextField() { }
-		public NSTextField(IntPtr handle) : base(handle) { }
 		public NSTextField(CGRect frameRect) : base(frameRect) { }
 		public bool Bordered { get; set; } = true;
 		public bool DrawsBackground { get; set; } = true;
@@ -245,8 +206,7 @@ namespace AppKit
 		public bool Selectable { get; set; } = true;
 		public NSColor BackgroundColor { get; set; }
 		public NSFocusRingType FocusRingType { get; set; }
-		public event EventHandler Changed;
-		public void SizeToFit() => SetFrameSize(new CGSize(StringValue.Length * Font.PointSize * 0.6 + 4, Font.PointSize + 4));
+		public void SizeToFit() { }
 
 		internal void Type(string text)
 		{
@@ -256,19 +216,12 @@ namespace AppKit
 				string replaced = null;
 				if (Formatter == null || Formatter.IsPartialStringValid(s + ch, out replaced, out _)) s += ch;
 				else if (replaced != null) s = replaced;
-				else continue;
-				StringValue = s;
-				Changed?.Invoke(this, EventArgs.Empty);
 			}
 			StringValue = s;
 		}
 	}
 
-	public class NSSecureTextField : NSTextField
-	{
-		public NSSecureTextField() { }
-		public NSSecureTextField(IntPtr handle) : base(handle) { }
-	}
+	public class NSSecureTextField : NSTextField { }
 
 	public class NSComboBoxDataSource : NSObject
 	{
@@ -278,15 +231,12 @@ namespace AppKit
 
 	public class NSComboBox : NSTextField
 	{
-		public NSComboBox() { }
-		public NSComboBox(IntPtr handle) : base(handle) { }
 		public bool UsesDataSource { get; set; }
 		public NSComboBoxDataSource DataSource { get; set; }
-		public void ReloadData() { }
 		internal IEnumerable<string> Items => UsesDataSource && DataSource != null ? Enumerable.Range(0, (int)DataSource.ItemCount(this)).Select(i => DataSource.ObjectValueForItem(this, i)?.ToString()) : Enumerable.Empty<string>();
 	}
 
-	public enum NSButtonType : ulong { MomentaryLightButton, PushOnPushOff, Toggle, Switch, Radio }
+	public enum NSButtonType : ulong { Switch = 3 }
 
 	public enum NSCellStateValue : long { Mixed = -1, Off, On }
 
@@ -296,7 +246,6 @@ namespace AppKit
 		internal XElement segue;
 		internal NSViewController owner;
 		public NSButton() { }
-		public NSButton(IntPtr handle) : base(handle) { }
 		public NSButton(CGRect frameRect) : base(frameRect) { }
 		public string Title { get; set; } = "";
 		public string AlternateTitle { get; set; } = "";
@@ -305,18 +254,18 @@ namespace AppKit
 		public bool Bordered { get; set; } = true;
 		public NSAttributedString AttributedTitle { get => new NSAttributedString(Title); set => Title = value.Value; }
 		public void SetButtonType(NSButtonType aType) => type = aType;
-		internal bool IsSwitch => type == NSButtonType.Switch || type == NSButtonType.Radio;
+		internal bool IsSwitch => type == NSButtonType.Switch;
 
 		public void PerformClick(NSObject sender)
 		{
 			if (!Enabled) return;
-			if (IsSwitch) State = State == NSCellStateValue.On && type == NSButtonType.Switch ? NSCellStateValue.Off : NSCellStateValue.On;
+			if (IsSwitch) State = State == NSCellStateValue.On ? NSCellStateValue.Off : NSCellStateValue.On;
 			SendAction();
 			if (segue != null) Storyboard.Main.Perform(owner, segue, this);
 		}
 	}
 
-	public enum NSBoxType : ulong { NSBoxPrimary, NSBoxSecondary, NSBoxSeparator, NSBoxOldStyle, NSBoxCustom }
+	public enum NSBoxType : ulong { NSBoxSeparator = 2 }
 
 	public class NSBox : NSView
 	{
@@ -324,7 +273,6 @@ namespace AppKit
 		public NSBox() { }
 		public NSBox(CGRect frameRect) : base(frameRect) { }
 		public NSBoxType BoxType { get; set; }
-		public string Title { get; set; } = "";
 
 		public NSView ContentView
 		{
@@ -356,16 +304,6 @@ namespace AppKit
 		NSClipView contentView;
 		public NSScrollView() => ContentView = new NSClipView();
 
-		public override CGRect Frame
-		{
-			get => base.Frame;
-			set
-			{
-				base.Frame = value;
-				contentView?.SetFrameSize(value.Size);
-			}
-		}
-
 		public NSClipView ContentView
 		{
 			get => contentView;
@@ -373,7 +311,6 @@ namespace AppKit
 			{
 				contentView?.RemoveFromSuperview();
 				AddSubview(contentView = value);
-				value.SetFrameSize(Frame.Size);
 			}
 		}
 
@@ -382,7 +319,6 @@ namespace AppKit
 
 	public class NSImageView : NSView
 	{
-		public NSImageView() { }
 		public NSImageView(CGRect frameRect) : base(frameRect) { }
 		public NSImage Image { get; set; }
 	}
@@ -399,53 +335,30 @@ namespace AppKit
 
 	public enum NSLayoutAttribute : long { Leading = 5, CenterY = 10 }
 
-	public enum NSStackViewDistribution : long { GravityAreas = -1, Fill, FillEqually, FillProportionally, EqualSpacing, EqualCentering }
+	public enum NSStackViewDistribution : long { FillEqually = 1, EqualSpacing = 3 }
 
 	public class NSStackView : NSView
 	{
-		readonly List<NSView> arranged = new List<NSView>();
 		public NSUserInterfaceLayoutOrientation Orientation { get; set; }
 		public NSLayoutAttribute Alignment { get; set; }
 		public NSStackViewDistribution Distribution { get; set; }
 		public nfloat Spacing { get; set; } = 8;
-		public NSView[] ArrangedSubviews => arranged.ToArray();
-
-		public void AddArrangedSubview(NSView view)
-		{
-			arranged.Add(view);
-			AddSubview(view);
-		}
-
-		public override CGSize FittingSize
-		{
-			get
-			{
-				var sizes = arranged.Where(v => !v.Hidden && v.Superview == this).Select(v => v.FittingSize).ToList();
-				double gaps = (double)Spacing * Math.Max(0, sizes.Count - 1);
-				double along(CGSize s) => Orientation == NSUserInterfaceLayoutOrientation.Horizontal ? s.Width : s.Height;
-				double across(CGSize s) => Orientation == NSUserInterfaceLayoutOrientation.Horizontal ? s.Height : s.Width;
-				double length = sizes.Sum(along) + gaps, thickness = sizes.Select(across).DefaultIfEmpty(0).Max();
-				return Orientation == NSUserInterfaceLayoutOrientation.Horizontal ? new CGSize(length, thickness) : new CGSize(thickness, length);
-			}
-		}
+		public void AddArrangedSubview(NSView view) => AddSubview(view);
 	}
 
 	public class NSFont : NSObject
 	{
-		public string FontName { get; private set; }
 		public nfloat PointSize { get; private set; }
-		public static NSFont FromFontName(string fontName, nfloat fontSize) => new NSFont { FontName = fontName, PointSize = fontSize > 0 ? fontSize : 13 };
+		public static NSFont FromFontName(string fontName, nfloat fontSize) => new NSFont { PointSize = fontSize > 0 ? fontSize : 13 };
 	}
 
 	public class NSColor : NSObject
 	{
-		readonly double red, green, blue, alpha;
-		NSColor(double r, double g, double b, double a) { red = r; green = g; blue = b; alpha = a; }
-		public static NSColor White => new NSColor(1, 1, 1, 1);
-		public static NSColor Blue => new NSColor(0, 0, 1, 1);
-		public static NSColor Clear => new NSColor(0, 0, 0, 0);
-		public static NSColor Control => new NSColor(0.93, 0.93, 0.93, 1);
-		public CGColor CGColor => new CGColor(red, green, blue, alpha);
+		public static NSColor White => new NSColor();
+		public static NSColor Blue => new NSColor();
+		public static NSColor Clear => new NSColor();
+		public static NSColor Control => new NSColor();
+		public CGColor CGColor => new CGColor();
 	}
 
 	public class NSStringAttributes : NSObject
@@ -464,24 +377,22 @@ namespace AppKit
 		{
 			if (data == null || data.Length == 0) throw new Exception($"Could not initialize an instance of the type 'AppKit.NSImage': no image at '{name}'.");
 			Name = name;
-			if (data.Length >= 24 && data[1] == 'P' && data[2] == 'N' && data[3] == 'G')
-				Size = new CGSize(BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(20)));
 		}
 
 		public string Name { get; }
 		public CGSize Size { get; set; }
 
 		public static NSImage ImageNamed(string name) =>
-			name == null ? null : File.Exists(name) ? new NSImage(name) : File.Exists(name + ".png") ? new NSImage(name + ".png") : null;
+			name == null ? null : File.Exists(name) ? new NSImage(name) : null;
 
 		static byte[] Load(NSUrl url)
 		{
-			try { return url.IsFileUrl ? File.ReadAllBytes(url.Path) : Task.Run(() => http.GetByteArrayAsync(url.AbsoluteString)).Result; }
+			try { return Task.Run(() => http.GetByteArrayAsync(url.AbsoluteString)).Result; }
 			catch (Exception) { return null; }
 		}
 	}
 
-	public enum NSAlertStyle : ulong { Warning, Informational, Critical }
+	public enum NSAlertStyle : ulong { Informational = 1, Critical = 2 }
 
 	public class NSAlert : NSObject
 	{
@@ -513,9 +424,8 @@ namespace AppKit
 
 	public class NSPasteboard : NSObject
 	{
-		readonly Dictionary<string, NSObject> items = new Dictionary<string, NSObject>();
 		public static NSString NSFilenamesType { get; } = new NSString("NSFilenamesPboardType");
-		public NSObject GetPropertyListForType(string dataType) => items.TryGetValue(dataType, out var v) ? v : null;
+		public NSObject GetPropertyListForType(string dataType) => null;
 	}
 
 	public class NSDraggingInfo : NSObject

@@ -27,8 +27,6 @@ namespace AppKit
 		internal static NSWindow Popover;
 
 		public static string Output { get { lock (output) return output.ToString(); } }
-		public static void ClearOutput() { lock (output) output.Clear(); }
-		public static bool Terminated { get; internal set; }
 		public static NSViewController Front => (Popover ?? NSApplication.SharedApplication.MainWindow)?.ContentViewController;
 
 		internal static void Print(string line)
@@ -95,7 +93,7 @@ namespace AppKit
 			app.windows.Add(window);
 			app.KeyWindow = window;
 			window.ContentViewController = board.Instantiate(Storyboard.A(board.Doc.Root, "initialViewController"));
-			app.Delegate.DidFinishLaunching(new NSNotification("NSApplicationDidFinishLaunchingNotification", app, null));
+			app.Delegate.DidFinishLaunching(new NSNotification(app, null));
 			window.Appear(window.ContentViewController);
 		}
 
@@ -117,19 +115,6 @@ namespace AppKit
 			loop.Post(_ => Execute(commandLine.Trim()), null);
 			Settle();
 			lock (output) return start <= output.Length ? output.ToString(start, output.Length - start) : output.ToString();
-		}
-
-		public static bool WaitFor(Func<bool> condition, int timeoutMs = 15000)
-		{
-			var until = Environment.TickCount64 + timeoutMs;
-			while (true)
-			{
-				var ok = false;
-				loop.Send(_ => { try { ok = condition(); } catch (Exception) { } }, null);
-				if (ok) return true;
-				if (Environment.TickCount64 > until) return false;
-				Thread.Sleep(50);
-			}
 		}
 
 		static void Settle()
@@ -182,7 +167,7 @@ namespace AppKit
 				case "sleep": NSWorkspace.SharedWorkspace.NotificationCenter.PostNotificationName(NSWorkspace.WillSleepNotification, null); break;
 				case "reopen":
 					var app = NSApplication.SharedApplication;
-					app.Delegate.ApplicationShouldHandleReopen(app, app.windows.Any(w => w.IsVisible));
+					app.Delegate.ApplicationShouldHandleReopen(app, app.windows.Any());
 					break;
 				case "quit": NSApplication.SharedApplication.Terminate(null); break;
 				default: Print("commands: show, click NAME, type NAME TEXT, segue ID, js HANDLER BODY, sleep, reopen, quit"); break;
@@ -233,12 +218,7 @@ namespace AppKit
 			else if (hidden) Print(name + " is hidden");
 			else if (target is NSControl control && !control.Enabled) Print(name + " is disabled");
 			else if (target is NSButton button) button.PerformClick(button);
-			else if (target is NSControl other) other.SendAction();
-			else if (target is NSView custom)
-			{
-				custom.MouseDown(new NSEvent());
-				custom.MouseUp(new NSEvent());
-			}
+			else if (target is NSView custom) custom.MouseUp(new NSEvent());
 		}
 
 		internal static void ShowPage(NSViewController c)
@@ -339,8 +319,7 @@ namespace AppKit
 			["view"] = typeof(NSView), ["customView"] = typeof(NSView), ["textField"] = typeof(NSTextField),
 			["secureTextField"] = typeof(NSSecureTextField), ["comboBox"] = typeof(NSComboBox), ["button"] = typeof(NSButton),
 			["box"] = typeof(NSBox), ["scrollView"] = typeof(NSScrollView), ["clipView"] = typeof(NSClipView),
-			["progressIndicator"] = typeof(NSProgressIndicator), ["tabView"] = typeof(NSTabView), ["stackView"] = typeof(NSStackView),
-			["imageView"] = typeof(NSImageView)
+			["progressIndicator"] = typeof(NSProgressIndicator), ["tabView"] = typeof(NSTabView), ["stackView"] = typeof(NSStackView)
 		};
 
 		internal Storyboard(string path)
@@ -351,8 +330,6 @@ namespace AppKit
 		}
 
 		internal static string A(XElement e, string name) => e.Attribute(name)?.Value;
-
-		static string V(XElement e, string name) => A(e, name) ?? e.Elements().FirstOrDefault(c => A(c, "key") == "cell")?.Attribute(name)?.Value;
 
 		static double D(XElement e, string name) => double.Parse(A(e, name) ?? "0", CultureInfo.InvariantCulture);
 
@@ -399,20 +376,14 @@ namespace AppKit
 		{
 			var v = (NSView)Create(ConsoleHost.FindType(A(e, "customClass")) ?? kinds[e.Name.LocalName]);
 			if (e.Elements("rect").FirstOrDefault(r => A(r, "key") == "frame") is XElement f) v.Frame = new CGRect(D(f, "x"), D(f, "y"), D(f, "width"), D(f, "height"));
-			v.Hidden = V(e, "hidden") == "YES";
-			if (v is NSControl control) control.Enabled = V(e, "enabled") != "NO";
-			if (v is NSTextField text) text.StringValue = V(e, "stringValue") ?? V(e, "title") ?? "";
-			if (v is NSComboBox combo) combo.UsesDataSource = V(e, "usesDataSource") == "YES";
-			if (v is NSBox box) box.Title = V(e, "title") ?? "";
-			if (v is NSImageView image) image.Image = NSImage.ImageNamed(V(e, "image"));
+			v.Hidden = A(e, "hidden") == "YES";
+			if (v is NSTextField text) text.StringValue = A(e, "stringValue") ?? "";
 			if (v is NSButton b)
 			{
-				b.Title = V(e, "title") ?? "";
-				b.AlternateTitle = V(e, "alternateTitle") ?? "";
-				b.Image = NSImage.ImageNamed(V(e, "image"));
-				var type = V(e, "buttonType");
-				if (type == "check" || type == "switch" || type == "radio") b.SetButtonType(type == "radio" ? NSButtonType.Radio : NSButtonType.Switch);
-				b.State = V(e, "state") switch { "on" => NSCellStateValue.On, "mixed" => NSCellStateValue.Mixed, _ => NSCellStateValue.Off };
+				b.Title = A(e, "title") ?? "";
+				b.AlternateTitle = A(e, "alternateTitle") ?? "";
+				b.Image = NSImage.ImageNamed(A(e, "image"));
+				if (A(e, "buttonType") == "check") b.SetButtonType(NSButtonType.Switch);
 			}
 			if (A(e, "id") is string id) ids[id] = v;
 			wires.Add((v, e));
@@ -428,8 +399,6 @@ namespace AppKit
 					var v = Build(x, ids, wires);
 					var key = A(x, "key");
 					if (key == "contentView" && parent is NSScrollView scroll) scroll.ContentView = (NSClipView)v;
-					else if (key == "contentView" && parent is NSBox box) box.ContentView = v;
-					else if (key == "documentView" && ((parent as NSScrollView)?.ContentView ?? parent as NSClipView) is NSClipView clip) clip.DocumentView = v;
 					else parent.AddSubview(v);
 				}
 				else if (x.Name != "connections") AddChildren(parent, x, ids, wires);
@@ -447,7 +416,7 @@ namespace AppKit
 		internal void Perform(NSViewController source, XElement segue, NSObject sender)
 		{
 			var destination = Instantiate(A(segue, "destination"));
-			source.PrepareForSegue(new NSStoryboardSegue(A(segue, "identifier"), source, destination), sender);
+			source.PrepareForSegue(new NSStoryboardSegue(destination), sender);
 			if (A(segue, "kind") == "popover") ConsoleHost.ShowPopover(destination);
 			else ConsoleHost.ShowPage(destination);
 		}

@@ -1,10 +1,8 @@
 // Stand-in for Xamarin.Mac's Foundation namespace: objects, strings, numbers, dictionaries, notifications, URLs, bundle and files.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Xml.Linq;
 using AppKit;
 using Security;
@@ -13,9 +11,8 @@ namespace Foundation
 {
 	public class RegisterAttribute : Attribute
 	{
-		public RegisterAttribute(string name, bool isWrapper = false) { Name = name; IsWrapper = isWrapper; }
+		public RegisterAttribute(string name, bool isWrapper = false) => Name = name;
 		public string Name { get; }
-		public bool IsWrapper { get; }
 	}
 
 	public class ExportAttribute : Attribute
@@ -34,16 +31,11 @@ namespace Foundation
 
 	public class NSObject : IDisposable
 	{
-		static long next;
-		readonly IntPtr handle = (IntPtr)Interlocked.Increment(ref next);
 		public NSObject() { }
 		public NSObject(IntPtr handle) { }
-		public virtual IntPtr Handle => handle;
 		public NSObject Self => this;
-		public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
-		protected virtual void Dispose(bool disposing) { }
+		public void Dispose() { }
 		public void InvokeOnMainThread(Action action) => ConsoleHost.Invoke(action, true);
-		public void BeginInvokeOnMainThread(Action action) => ConsoleHost.Invoke(action, false);
 		public virtual void WillChangeValue(string forKey) { }
 		public virtual void DidChangeValue(string forKey) { }
 		public bool IsKindOfClass(ObjCRuntime.Class aClass) => aClass?.Type?.IsInstanceOfType(this) == true;
@@ -61,12 +53,7 @@ namespace Foundation
 	{
 		readonly IConvertible value;
 		public NSNumber(bool value) => this.value = value;
-		public NSNumber(int value) => this.value = value;
-		public NSNumber(double value) => this.value = value;
 		public bool BoolValue => Convert.ToBoolean(value);
-		public int Int32Value => Convert.ToInt32(value);
-		public double DoubleValue => Convert.ToDouble(value);
-		public override string ToString() => value is bool b ? (b ? "1" : "0") : value.ToString(CultureInfo.InvariantCulture);
 	}
 
 	public class NSDictionary : NSObject
@@ -80,32 +67,27 @@ namespace Foundation
 			NSObject o => o,
 			string s => new NSString(s),
 			bool b => new NSNumber(b),
-			int i => new NSNumber(i),
-			IConvertible c => new NSNumber(c.ToDouble(CultureInfo.InvariantCulture)),
 			_ => throw new ArgumentException("Cannot store a " + value.GetType().Name + " in an NSDictionary")
 		};
 		public NSObject this[string key] => items.TryGetValue(key, out var v) ? v : null;
-		public NSObject this[NSObject key] => this[key.ToString()];
-		public nuint Count => (nuint)items.Count;
 	}
 
 	public class NSNotification : NSObject
 	{
-		internal NSNotification(string name, NSObject obj, NSDictionary userInfo) { Name = name; Object = obj; UserInfo = userInfo; }
-		public string Name { get; }
+		internal NSNotification(NSObject obj, NSDictionary userInfo) { Object = obj; UserInfo = userInfo; }
 		public NSObject Object { get; }
 		public NSDictionary UserInfo { get; }
 	}
 
 	public class NSNotificationCenter : NSObject
 	{
-		sealed class Observer : NSObject { internal string Name; internal NSObject From; internal Action<NSNotification> Handler; }
+		sealed class Observer : NSObject { internal string Name; internal Action<NSNotification> Handler; }
 		readonly List<Observer> observers = new List<Observer>();
 		public static NSNotificationCenter DefaultCenter { get; } = new NSNotificationCenter();
 
-		public NSObject AddObserver(NSString aName, Action<NSNotification> notify, NSObject fromObject = null)
+		public NSObject AddObserver(NSString aName, Action<NSNotification> notify)
 		{
-			var o = new Observer { Name = aName, From = fromObject, Handler = notify };
+			var o = new Observer { Name = aName, Handler = notify };
 			lock (observers) observers.Add(o);
 			return o;
 		}
@@ -116,9 +98,9 @@ namespace Foundation
 
 		public void PostNotificationName(string aName, NSObject anObject, NSDictionary aUserInfo)
 		{
-			var n = new NSNotification(aName, anObject, aUserInfo);
+			var n = new NSNotification(anObject, aUserInfo);
 			Observer[] matching;
-			lock (observers) matching = observers.Where(o => (o.Name == null || o.Name == aName) && (o.From == null || o.From == anObject)).ToArray();
+			lock (observers) matching = observers.Where(o => o.Name == aName).ToArray();
 			foreach (var o in matching) o.Handler(n);
 		}
 	}
@@ -130,7 +112,7 @@ namespace Foundation
 		public static NSUrl FromFilename(string path) => new NSUrl(new Uri(System.IO.Path.GetFullPath(path)).AbsoluteUri);
 		public string AbsoluteString => uri.OriginalString;
 		public bool IsFileUrl => uri.IsAbsoluteUri && uri.IsFile;
-		public string Path => !uri.IsAbsoluteUri ? uri.OriginalString : IsFileUrl ? uri.LocalPath : uri.AbsolutePath;
+		public string Path => IsFileUrl ? uri.LocalPath : uri.AbsolutePath;
 		public override string ToString() => AbsoluteString;
 	}
 
@@ -159,7 +141,7 @@ namespace Foundation
 			foreach (var k in XDocument.Load(path).Root.Element("dict").Elements("key"))
 			{
 				var v = (XElement)k.NextNode;
-				d.Set(k.Value, v.Name.LocalName switch { "true" => true, "false" => false, "integer" => (object)int.Parse(v.Value), "real" => double.Parse(v.Value, CultureInfo.InvariantCulture), _ => v.Value });
+				d.Set(k.Value, v.Value);
 			}
 			return d;
 		}
@@ -177,7 +159,6 @@ namespace Foundation
 		{
 			error = null;
 			var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), directory.ToString().Replace("Directory", ""));
-			if (shouldCreate) Directory.CreateDirectory(path);
 			return NSUrl.FromFilename(path);
 		}
 	}
@@ -195,9 +176,8 @@ namespace Foundation
 
 	public class NSAttributedString : NSObject
 	{
-		public NSAttributedString(string str, NSStringAttributes attributes = null) { Value = str; Attributes = attributes; }
+		public NSAttributedString(string str, NSStringAttributes attributes = null) => Value = str;
 		public string Value { get; }
-		public NSStringAttributes Attributes { get; }
 	}
 
 	public class NSFormatter : NSObject
@@ -210,7 +190,7 @@ namespace Foundation
 		}
 	}
 
-	public enum NSUrlSessionAuthChallengeDisposition : long { UseCredential, PerformDefaultHandling, CancelAuthenticationChallenge, RejectProtectionSpace }
+	public enum NSUrlSessionAuthChallengeDisposition : long { UseCredential }
 
 	public interface INSUrlAuthenticationChallengeSender { void CancelAuthenticationChallenge(NSUrlAuthenticationChallenge challenge); }
 
@@ -224,7 +204,6 @@ namespace Foundation
 
 	public class NSUrlCredential : NSObject
 	{
-		public SecTrust Trust { get; private set; }
-		public static NSUrlCredential FromTrust(SecTrust trust) => new NSUrlCredential { Trust = trust };
+		public static NSUrlCredential FromTrust(SecTrust trust) => new NSUrlCredential();
 	}
 }

@@ -82,7 +82,6 @@ namespace CoreVideo
 	{
 		internal readonly nint Width, Height;
 		internal IntPtr Data;
-		int locks;
 
 		public CVPixelBuffer(nint width, nint height, CVPixelFormatType pixelFormatType, CVPixelBufferAttributes attributes)
 		{
@@ -91,9 +90,9 @@ namespace CoreVideo
 			Data = Marshal.AllocHGlobal(width * height * 4);
 		}
 
-		public void Lock(ulong flags) => locks++;
-		public void Unlock(ulong flags) => locks--;
-		public IntPtr GetBaseAddress(nint planeIndex) => locks > 0 ? Data : IntPtr.Zero;
+		public void Lock(ulong flags) { }
+		public void Unlock(ulong flags) { }
+		public IntPtr GetBaseAddress(nint planeIndex) => Data;
 
 		public void Dispose()
 		{
@@ -122,8 +121,8 @@ namespace CoreMedia
 		{
 			parameterSetCount = ParameterSets.Length;
 			nalUnitHeaderLength = 4;
-			error = index < (nuint)parameterSetCount ? 0 : -12710;
-			return error == 0 ? ParameterSets[index] : null;
+			error = 0;
+			return ParameterSets[index];
 		}
 	}
 
@@ -252,9 +251,9 @@ namespace VideoToolbox
 			var avcc = new List<byte>();
 			foreach (var n in nals)
 				avcc.AddRange(BitConverter.GetBytes(n.Length).Reverse().Concat(n));
-			var sps = new byte[] { 0x67, (byte)(properties.ProfileLevel == VTProfileLevel.H264MainAutoLevel ? 0x4D : 0x42), 0x40, 0x1F,
+			var sps = new byte[] { 0x67, 0x4D, 0x40, 0x1F,
 				(byte)(0x80 | width >> 7), (byte)(0x80 | width & 0x7F), (byte)(0x80 | height >> 7), (byte)(0x80 | height & 0x7F) };
-			var pps = new byte[] { 0x68, (byte)(properties.H264EntropyMode == VTH264EntropyMode.CABAC ? 0xEE : 0xCE), 0x3C, 0x80 };
+			var pps = new byte[] { 0x68, 0xEE, 0x3C, 0x80 };
 			using (var sample = new CMSampleBuffer(avcc, new[] { sps, pps }, key))
 				callback(sourceFrame, VTStatus.Ok, infoFlags, sample);
 			return VTStatus.Ok;

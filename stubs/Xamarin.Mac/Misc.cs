@@ -22,7 +22,7 @@ namespace ObjCRuntime
 
 namespace Security
 {
-	public enum SecTrustResult { Invalid, Proceed, Confirm, Deny, Unspecified, RecoverableTrustFailure, FatalTrustFailure, ResultOtherError }
+	public enum SecTrustResult { Proceed = 1, Unspecified = 4, RecoverableTrustFailure = 5 }
 
 	public class SecTrust : NSObject
 	{
@@ -69,11 +69,7 @@ namespace CoreGraphics
 		public nfloat GetMaxY() => Y + Height;
 	}
 
-	public class CGColor
-	{
-		public CGColor(double red, double green, double blue, double alpha) => Components = new nfloat[] { (nfloat)red, (nfloat)green, (nfloat)blue, (nfloat)alpha };
-		public nfloat[] Components { get; }
-	}
+	public class CGColor { }
 }
 
 namespace CoreAnimation

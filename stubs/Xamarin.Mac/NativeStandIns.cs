@@ -1,6 +1,5 @@
 // Stands in for macOS's own libraries: maps the app's DllImport paths of libSystem and the frameworks to libMacOS.so.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -9,16 +8,10 @@ namespace ObjCRuntime
 {
 	public static class NativeStandIns
 	{
-		static readonly HashSet<Assembly> installed = new HashSet<Assembly>();
-
-		public static void Install(Assembly app)
-		{
-			lock (installed)
-				if (installed.Add(app))
-					NativeLibrary.SetDllImportResolver(app, (name, asm, path) =>
-						name == "/usr/lib/libSystem.dylib" || name.StartsWith("/System/Library/Frameworks/")
-							? NativeLibrary.Load(Path.Combine(Path.GetDirectoryName(typeof(NativeStandIns).Assembly.Location), "libMacOS.so"))
-							: IntPtr.Zero);
-		}
+		public static void Install(Assembly app) =>
+			NativeLibrary.SetDllImportResolver(app, (name, asm, path) =>
+				name == "/usr/lib/libSystem.dylib" || name.StartsWith("/System/Library/Frameworks/")
+					? NativeLibrary.Load(Path.Combine(Path.GetDirectoryName(typeof(NativeStandIns).Assembly.Location), "libMacOS.so"))
+					: IntPtr.Zero);
 	}
 }

@@ -27,8 +27,7 @@ namespace WebKit
 
 	public class WKScriptMessage : NSObject
 	{
-		internal WKScriptMessage(string name, NSObject body) { Name = name; Body = body; }
-		public string Name { get; }
+		internal WKScriptMessage(NSObject body) => Body = body;
 		public NSObject Body { get; }
 	}
 
@@ -48,7 +47,7 @@ namespace WebKit
 		internal static bool Post(string name, string body)
 		{
 			if (!handlers.TryGetValue(name, out var h)) return false;
-			h.handler.DidReceiveScriptMessage(h.owner, new WKScriptMessage(name, new NSString(body)));
+			h.handler.DidReceiveScriptMessage(h.owner, new WKScriptMessage(new NSString(body)));
 			return true;
 		}
 	}
@@ -64,13 +63,11 @@ namespace WebKit
 		public WKWebViewConfiguration Configuration { get; }
 		public NSObject WeakNavigationDelegate { get; set; }
 		public NSObject WeakUIDelegate { get; set; }
-		public NSUrl Url { get; private set; }
 		public WKNavigation LoadRequest(NSUrlRequest request) => Load(request.Url);
 		public WKNavigation LoadFileUrl(NSUrl url, NSUrl readAccessUrl) => Load(url);
 
 		WKNavigation Load(NSUrl url)
 		{
-			Url = url;
 			ConsoleHost.Print("WEB load " + url);
 			var navigation = new WKNavigation();
 			if (!url.IsFileUrl || File.Exists(url.Path))
@@ -81,7 +78,6 @@ namespace WebKit
 		public void EvaluateJavaScript(string javascript, WKJavascriptEvaluationResult completionHandler)
 		{
 			ConsoleHost.Print("WEB js " + javascript);
-			if (completionHandler != null) ConsoleHost.Invoke(() => completionHandler(null, null), false);
 		}
 	}
 }

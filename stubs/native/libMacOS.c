@@ -1,5 +1,4 @@
 // Stands in for the macOS functions the app imports by path: sysctlbyname, the main display and its images, CFRetain/CFRelease.
-#include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -13,7 +12,6 @@ static long frames;
 
 int sysctlbyname(const char *name, void *old, size_t *oldlen, void *nw, size_t newlen) {
   char cpu[256] = "", line[512];
-  if (!name || !oldlen || strcmp(name, "machdep.cpu.brand_string")) { errno = ENOENT; return -1; }
   FILE *f = fopen("/proc/cpuinfo", "r");
   while (f && !*cpu && fgets(line, sizeof line, f)) {
     char *c = strchr(line, ':');
@@ -22,19 +20,17 @@ int sysctlbyname(const char *name, void *old, size_t *oldlen, void *nw, size_t n
   if (f) fclose(f);
   if (!*cpu) { struct utsname u; uname(&u); snprintf(cpu, sizeof cpu, "%s %s", u.sysname, u.machine); }
   size_t n = strlen(cpu) + 1;
-  if (old) { if (*oldlen < n) { errno = ENOMEM; return -1; } memcpy(old, cpu, n); }
+  if (old) memcpy(old, cpu, n);
   *oldlen = n;
   return 0;
 }
 
 intptr_t CGMainDisplayID(void) { return 1; }
 
-Rect CGDisplayBounds(intptr_t display) { return display == 1 ? (Rect){0, 0, W, H} : (Rect){0, 0, 0, 0}; }
+Rect CGDisplayBounds(intptr_t display) { return (Rect){0, 0, W, H}; }
 
 void *CGDisplayCreateImage(uint32_t display) {
-  if (display != 1) return NULL;
   Img *m = malloc(sizeof(Img) + W * H * 4);
-  if (!m) return NULL;
   long f = __atomic_fetch_add(&frames, 1, __ATOMIC_RELAXED), bar = f * 4 % W;
   *m = (Img){1, W, H};
   for (int y = 0; y < H; y++)

@@ -1,4 +1,4 @@
-// Stands in for the maker's libRtpModule: Annex B H.264 (RFC 6184) and audio frames over RTP (RFC 3550) on UDP.
+// Stands in for the maker's libRtpModule: Annex B H.264 (RFC 6184) over RTP (RFC 3550) on UDP.
 #include <arpa/inet.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -8,10 +8,10 @@
 #include <sys/socket.h>
 #include <unistd.h>
 
-enum { MTU = 1400, PT_VIDEO = 96, PT_AUDIO = 97 };
+enum { MTU = 1400, PT_VIDEO = 96 };
 typedef struct { void (*requestKeyFrame)(void); } Callbacks;
 typedef struct { const char *ipAddress; int port; } Setting;
-typedef struct { Callbacks cb; int fd; uint16_t seq[2]; uint32_t ssrc; pthread_mutex_t mu; } Tx;
+typedef struct { Callbacks cb; int fd; uint16_t seq; uint32_t ssrc; pthread_mutex_t mu; } Tx;
 
 int RtpModule_Initialize(void) { return 0; }
 void RtpModule_Shutdown(void) {}
@@ -37,7 +37,7 @@ void RtpTransmitter_Update(Tx *t, Setting *s) {
 }
 
 void RtpTransmitter_Start(Tx *t, Setting *s) {
-  getrandom(t->seq, sizeof t->seq, 0);
+  getrandom(&t->seq, sizeof t->seq, 0);
   getrandom(&t->ssrc, sizeof t->ssrc, 0);
   RtpTransmitter_Update(t, s);
   if (t->cb.requestKeyFrame) t->cb.requestKeyFrame();
@@ -47,12 +47,11 @@ void RtpTransmitter_Stop(Tx *t) { pthread_mutex_lock(&t->mu); stop(t); pthread_m
 
 void RtpTransmitter_Delete(Tx *t) { RtpTransmitter_Stop(t); pthread_mutex_destroy(&t->mu); free(t); }
 
-static void packet(Tx *t, int pt, uint32_t ts, int m, const uint8_t *fu, int fn, const uint8_t *d, int n) {
+static void packet(Tx *t, uint32_t ts, int m, const uint8_t *fu, int fn, const uint8_t *d, int n) {
   uint8_t p[12 + 2 + MTU];
-  int a = pt == PT_AUDIO;
-  uint16_t s = t->seq[a]++;
-  uint32_t src = t->ssrc + a;
-  uint8_t h[12] = {0x80, (m ? 0x80 : 0) | pt, s >> 8, s, ts >> 24, ts >> 16, ts >> 8, ts, src >> 24, src >> 16, src >> 8, src};
+  uint16_t s = t->seq++;
+  uint32_t src = t->ssrc;
+  uint8_t h[12] = {0x80, (m ? 0x80 : 0) | PT_VIDEO, s >> 8, s, ts >> 24, ts >> 16, ts >> 8, ts, src >> 24, src >> 16, src >> 8, src};
   memcpy(p, h, 12);
   memcpy(p + 12, fu, fn);
   memcpy(p + 12 + fn, d, n);
@@ -60,12 +59,12 @@ static void packet(Tx *t, int pt, uint32_t ts, int m, const uint8_t *fu, int fn,
 }
 
 static void nal(Tx *t, uint32_t ts, const uint8_t *d, int n, int m) {
-  if (n <= MTU) { packet(t, PT_VIDEO, ts, m, NULL, 0, d, n); return; }
+  if (n <= MTU) { packet(t, ts, m, NULL, 0, d, n); return; }
   uint8_t fu[2] = {(d[0] & 0xE0) | 28, 0x80 | (d[0] & 0x1F)};
   for (int o = 1, k; o < n; o += k, fu[1] &= 0x7F) {
     k = n - o > MTU - 2 ? MTU - 2 : n - o;
     if (o + k == n) fu[1] |= 0x40;
-    packet(t, PT_VIDEO, ts, m && o + k == n, fu, 2, d + o, k);
+    packet(t, ts, m && o + k == n, fu, 2, d + o, k);
   }
 }
 
@@ -93,15 +92,5 @@ void RtpTransmitter_PushEncodedVideoFrameWithFormat(Tx *t, const uint8_t *data, 
       more = next(&p, e, &nd, &nn);
       nal(t, ts, d, n, !more);
     }
-  pthread_mutex_unlock(&t->mu);
-}
-
-void RtpTransmitter_PushEncodedVideoFrame(Tx *t, const uint8_t *data, int len, uint64_t ts) {
-  RtpTransmitter_PushEncodedVideoFrameWithFormat(t, data, len, ts, 0);
-}
-
-void RtpTransmitter_PushEncodedAudioFrame(Tx *t, const uint8_t *data, int len, uint64_t ts) {
-  pthread_mutex_lock(&t->mu);
-  if (t->fd >= 0 && len > 0 && len <= MTU) packet(t, PT_AUDIO, ts, 1, NULL, 0, data, len);
   pthread_mutex_unlock(&t->mu);
 }

@@ -22,7 +22,7 @@ namespace VisionExchangeApp.Tests
     {
         private const string Address = "127.0.0.31";
 
-        public MirroringTests() => ObjCRuntime.NativeStandIns.Install(typeof(ScreenEncoder).Assembly);
+        public MirroringTests() => AppKit.NSApplication.Init();
 
         private static MirroringServiceSetting Setting(string token, string address = Address) =>
             new MirroringServiceSetting { IPAddress = address, AccessToken = token, DeviceName = "Mac", DeviceType = "Mac", ForceSwCodec = true };

@@ -54,7 +54,7 @@ public class PageTests : IClassFixture<PageFixture>
     static string Click(params string[] names) => string.Concat(names.Select(n => Run("click " + n)));
     static void Has(string text, params string[] parts) => Assert.All(parts, part => Assert.Contains(part, text));
     static bool Until(Func<bool> ok) => SpinWait.SpinUntil(() => { Thread.Sleep(50); return ok(); }, 15000);
-    static void At<T>() => Assert.True(ConsoleHost.WaitFor(() => ConsoleHost.Front is T), typeof(T).Name);
+    static void At<T>() => Assert.True(WaitFor(() => ConsoleHost.Front is T), typeof(T).Name);
     static void Printed(Device device, string pattern) => Assert.True(Until(() => device.Lines.Any(l => Regex.IsMatch(l, pattern))), pattern);
     static void Alerted(int mark, string alert) => Assert.True(Until(() => ConsoleHost.Output[mark..].Contains("ALERT " + alert)), alert);
     static string Error(string text) => $"ErrorLabel: NSTextField \"{text}\"{NL}";
@@ -64,9 +64,19 @@ public class PageTests : IClassFixture<PageFixture>
 
     static string Button(string outlet, string title, string icon, bool on) => $"{outlet}Button: BorderedButton \"{title}\"{(on ? "" : " disabled")} image=icon_home_{icon}{(on ? "" : "_na")}.png";
 
+    static bool WaitFor(Func<bool> ok, int timeoutMs = 15000)
+    {
+        for (var until = Environment.TickCount64 + timeoutMs; ; Thread.Sleep(50))
+        {
+            var done = false;
+            NSApplication.SharedApplication.InvokeOnMainThread(() => { try { done = ok(); } catch (Exception) { } });
+            if (done || Environment.TickCount64 > until) return done;
+        }
+    }
+
     internal static void Home()
     {
-        for (var i = 0; i < 4 && !ConsoleHost.WaitFor(() => ConsoleHost.Front is SignInPageController, i * 2000); i++)
+        for (var i = 0; i < 4 && !WaitFor(() => ConsoleHost.Front is SignInPageController, i * 2000); i++)
             Click(ConsoleHost.Front switch { ControlPageCalloutController => "VideoConfBtn", SettingPageController or EULAPageController => "BackAction:", _ => "SignOutAction:" });
     }
 
@@ -77,7 +87,7 @@ public class PageTests : IClassFixture<PageFixture>
         Run("type IPAddress " + address);
         Run("type Passcode " + passcode);
         Click("SignInAction:");
-        Assert.True(error == null ? ConsoleHost.WaitFor(() => ConsoleHost.Front is not SignInPageController) : Until(() => Show().Contains(Error(error))), error);
+        Assert.True(error == null ? WaitFor(() => ConsoleHost.Front is not SignInPageController) : Until(() => Show().Contains(Error(error))), error);
         return Show();
     }
 
