@@ -61,6 +61,10 @@ namespace VisionExchangeApp.Tests
             var encoder = VTCompressionSession.Create(64, 36, CMVideoCodecType.H264, (f, s, i, sample) =>
             {
                 var (data, length, _) = BitstreamConverter.ConvertAvccToAnnexB(sample);
+                GC.Collect(); // as a subscriber's own allocations may: the returned data must outlive it
+                GC.WaitForPendingFinalizers();
+                var others = Enumerable.Range(0, 8).Select(_ => GC.AllocateArray<byte>(256, true)).ToList();
+                others.ForEach(o => Array.Fill(o, (byte)0xFF));
                 var bytes = new byte[length];
                 Marshal.Copy(data, bytes, 0, length);
                 frames.Add(bytes);

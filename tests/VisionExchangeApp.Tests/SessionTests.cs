@@ -158,6 +158,10 @@ namespace VisionExchangeApp.Tests
             Assert.Equal("2.0", again.Settings.LastVersionUsed);
             Assert.Equal(new[] { UserPermission.ScreenShareStart }, configuration.Get<List<UserPermission>>("SessionTests"));
             Assert.Null(configuration.Get<string>("NoSuchKey"));
+            // a save cut short leaves the file empty: the next launch starts from no values, and saving writes them again
+            File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "/Library/VisionExchangeApp/Config/Config.json", "");
+            Assert.Null(new ConfigurationService(new FileSystem()).Get<string>("DeviceName"));
+            _configuration.Set("SessionTests", new List<UserPermission>());
         }
     }
 }

@@ -10,6 +10,9 @@ namespace VisionExchangeApp.Infrastructures.Codec
     {
         private static string OutputName { get; set; } = "screenRecord.h264";
 
+        // The returned pointer points into this data: it stays alive until the next conversion.
+        private static NSMutableData Output { get; set; }
+
         public static void DeleteOuptut()
         {
             var basePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
@@ -122,7 +125,7 @@ namespace VisionExchangeApp.Infrastructures.Codec
         // Converter
         public static (IntPtr, int, ulong) ConvertAvccToAnnexB(CMSampleBuffer sampleBuffer)
         {
-            var newData = new NSMutableData();
+            var newData = Output = new NSMutableData();
 
             if (IsIFrame(sampleBuffer))
             {

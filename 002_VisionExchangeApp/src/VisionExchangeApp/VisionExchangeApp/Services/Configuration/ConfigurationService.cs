@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -45,7 +46,7 @@ namespace VisionExchangeApp.Services.Configuration
             {
                 return JsonNode.Parse(_file.Load()) as JsonObject ?? new JsonObject();
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException || e is JsonException)
             {
                 return new JsonObject();
             }
