@@ -29,6 +29,7 @@ namespace Security
 		readonly X509Certificate2Collection certificates;
 		public SecTrust(X509Certificate2Collection certificates) => this.certificates = certificates;
 		public nint Count => certificates.Count;
+		public SecCertificate this[nint index] => new SecCertificate(certificates[(int)index]);
 
 		public SecTrustResult Evaluate()
 		{
@@ -36,6 +37,13 @@ namespace Security
 			chain.ChainPolicy.ExtraStore.AddRange(certificates);
 			return certificates.Count > 0 && chain.Build(certificates[0]) ? SecTrustResult.Unspecified : SecTrustResult.RecoverableTrustFailure;
 		}
+	}
+
+	public class SecCertificate : NSObject
+	{
+		readonly X509Certificate2 certificate;
+		public SecCertificate(X509Certificate2 certificate) => this.certificate = certificate;
+		public X509Certificate2 ToX509Certificate2() => certificate;
 	}
 }
 

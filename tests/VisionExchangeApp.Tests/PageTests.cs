@@ -1,11 +1,16 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.Net;
+using System.Net.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using AppKit;
 using VisionExchangeApp.Models.ScreenMirroringService;
 using VisionExchangeApp.Models.Services.Mirroring;
 using VisionExchangeApp.ViewControllers;
+using VisionExchangeApp.Views.Mac;
 using VisionExchangeDevice;
 using Xunit;
 using Xunit.Abstractions;
@@ -140,6 +145,16 @@ public class PageTests : IClassFixture<PageFixture>
         Assert.StartsWith($"== Vision Exchange [SplashPageController]{NL}== Disclaimer [DisclaimerPageController]", f.FirstRun);
         var cpu = File.ReadLines("/proc/cpuinfo").FirstOrDefault(l => l.StartsWith("model name"))?.ToLowerInvariant() ?? "";
         Assert.Equal(cpu.Contains("i5") || cpu.Contains("i7"), (bool)Saved()["SupportsHWAcceleration"]);
+        // launch trusts a certificate that an authority signs, or one with the device's own key, and no other
+        using var key = RSA.Create(2048);
+        using var deviceKey = RSA.Create();
+        deviceKey.ImportRSAPublicKey(Convert.FromHexString(AppDelegate.DevicePublicKey), out _);
+        var now = DateTimeOffset.UtcNow;
+        using var other = new CertificateRequest("CN=127.0.0.51", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(now, now.AddDays(1));
+        using var device = new CertificateRequest("CN=VE", deviceKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).Create(other.SubjectName, X509SignatureGenerator.CreateForRSA(key, RSASignaturePadding.Pkcs1), now, now.AddDays(1), new byte[] { 1 });
+        var trusts = ServicePointManager.ServerCertificateValidationCallback;
+        Assert.Equal((true, true, false), (trusts(null, other, null, SslPolicyErrors.None), trusts(null, device, null, SslPolicyErrors.RemoteCertificateChainErrors),
+            trusts(null, other, null, SslPolicyErrors.RemoteCertificateChainErrors)));
     }
 
     [Fact]

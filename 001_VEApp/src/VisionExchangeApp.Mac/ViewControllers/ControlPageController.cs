@@ -12,6 +12,7 @@ using Security;
 using Reactive.Bindings;
 using System.Globalization;
 using VisionExchangeApp.Services.Configuration;
+using VisionExchangeApp.Views.Mac;
 
 namespace VisionExchangeApp.ViewControllers
 {
@@ -307,7 +308,7 @@ namespace VisionExchangeApp.ViewControllers
             SecTrustResult result = serverTrust.Evaluate();
             Logger.Information("CtrlPage: DidReceiveAuthenticationChallenge");
             bool established = result == SecTrustResult.Proceed || result == SecTrustResult.Unspecified;
-            if (!established && serverTrust.Count > 0)
+            if (!established && serverTrust.Count > 0 && serverTrust[0].ToX509Certificate2().GetPublicKeyString() == AppDelegate.DevicePublicKey)
             {
 				established = true;
             }

@@ -129,6 +129,7 @@ namespace VisionExchangeApp.ViewControllers
             try
             {
                 ShowActivityIndicator = true;
+                ErrorLabel.Hidden = true;
                 SnapshotList = await VisionExchangeService.GetSnapshotList();
                 if (SnapshotList.Count == 0)
                 {
@@ -249,6 +250,7 @@ namespace VisionExchangeApp.ViewControllers
             {
                 snapshotsDownloaded = false;
                 DownloadButton.Title = downloadButtonTitle;
+                DownloadButton.Enabled = false;
                 RefreshFileList();
                 SelectAllButton.Enabled = true;
                 SelectAllButton.State = NSCellStateValue.Off;

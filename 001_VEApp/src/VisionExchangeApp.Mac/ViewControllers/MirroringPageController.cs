@@ -86,7 +86,6 @@ namespace VisionExchangeApp.ViewControllers
 
 		public MirroringPageController (IntPtr handle) : base (handle) {
             PageTitle = ResourceService.GetString("MirroringPageTitle");
-            ScreenMirroringService.StateChanged += OnStateChanged;
 		}
 
         private void OnStateChanged(object sender, EventArgs args)
@@ -178,8 +177,15 @@ namespace VisionExchangeApp.ViewControllers
 			SetPanelOptions();
 		}
 
+		public override void ViewDidAppear ()
+		{
+			base.ViewDidAppear ();
+			ScreenMirroringService.StateChanged += OnStateChanged;
+		}
+
 		public override void ViewDidDisappear ()
 		{
+			ScreenMirroringService.StateChanged -= OnStateChanged;
 			base.ViewDidDisappear ();
 		}
 
@@ -212,7 +218,7 @@ namespace VisionExchangeApp.ViewControllers
 						panels[panelNumber].Id,
 						fullScreen);
 				}
-			});
+			}).Unwrap();
 		}
 
 		[Outlet]
