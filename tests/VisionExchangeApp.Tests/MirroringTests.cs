@@ -41,6 +41,8 @@ namespace VisionExchangeApp.Tests
             var (device, ve) = await SignInAsync();
             var mirroring = DIContainer.Resolve<IScreenMirroringService>();
             Assert.Equal(ScreenMirroringResult.Succeeded, await mirroring.StartTaskAsync(Setting(ve.AccessToken)));
+            // the first key frame reaches the device before the show asks for another
+            for (var i = 0; i < 50 && !device.Lines.Any(l => l.StartsWith($"mirroring session {mirroring.GetSessionId()}:")); i++) await Task.Delay(100);
             await ve.ShowContentOnPanel(mirroring.GetServiceId(), mirroring.GetSessionId(), "2", true);
             await Task.Delay(2000);
             await mirroring.StopTaskAsync();
