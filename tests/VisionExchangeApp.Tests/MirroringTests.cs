@@ -4,7 +4,6 @@ using CoreMedia;
 using CoreVideo;
 using Foundation;
 using VideoToolbox;
-using VisionExchangeApp.Infrastractures.Codec;
 using VisionExchangeApp.Infrastructures.Codec;
 using VisionExchangeApp.Infrastructures.Rtp;
 using VisionExchangeApp.Infrastructures.Websocket;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using VisionExchangeApp.Infrastructures.Codec;
 using VisionExchangeApp.Models.Infrastructures.Codec;
 using AVFoundation;
 using CoreFoundation;
@@ -13,7 +12,7 @@ using CoreVideo;
 using CoreMedia;
 using System.Threading.Tasks;
 
-namespace VisionExchangeApp.Infrastractures.Codec
+namespace VisionExchangeApp.Infrastructures.Codec
 {
 	[Register("ScreenEncoder")]
 	public class ScreenEncoder : AVCaptureVideoDataOutputSampleBufferDelegate, IScreenEncoder

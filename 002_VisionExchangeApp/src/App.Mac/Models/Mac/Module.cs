@@ -7,8 +7,6 @@ using VisionExchangeApp.Infrastructures.Codec;
 using VisionExchangeApp.Infrastructures.FileSystem;
 using VisionExchangeApp.Infrastructures.Websocket;
 using VisionExchangeApp.Infrastructures.Rtp;
-using VisionExchangeApp.Infrastractures.Codec;
-using VisionExchangeApp.Infrastractures.Rtp;
 using VisionExchangeApp.Services;
 using VisionExchangeApp.Services.Network;
 

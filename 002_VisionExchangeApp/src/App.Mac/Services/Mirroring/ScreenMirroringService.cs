@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using VisionExchangeApp.Infrastractures.Rtp;
+using VisionExchangeApp.Infrastructures.Rtp;
 using VisionExchangeApp.Infrastructures.Codec;
 using VisionExchangeApp.Infrastructures.Websocket;
 using VisionExchangeApp.Models.Infrastructures.Codec;

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using VisionExchangeApp.Infrastractures.Rtp;
 
 namespace VisionExchangeApp.Infrastructures.Rtp
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace VisionExchangeApp.Infrastractures.Rtp
+namespace VisionExchangeApp.Infrastructures.Rtp
 {
 	public enum EncodedVideoDataFormat
 	{
