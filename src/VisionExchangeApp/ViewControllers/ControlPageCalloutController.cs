@@ -68,13 +68,13 @@ namespace VisionExchangeApp.ViewControllers
             stackView.HeightAnchor.ConstraintEqualToConstant(40).Active = true;
 
             // padding for version label
-            NSTextField text1 = new NSTextField(new CGRect(0, 0, 6, 12));
-            text1.Bordered = false;
-            text1.FocusRingType = NSFocusRingType.None;
-            text1.DrawsBackground = false;
-            text1.WidthAnchor.ConstraintEqualToConstant(6).Active = true;
-            text1.Editable = false;
-            ApplyFontToControl(text1);
+            NSTextField paddingText = new NSTextField(new CGRect(0, 0, 6, 12));
+            paddingText.Bordered = false;
+            paddingText.FocusRingType = NSFocusRingType.None;
+            paddingText.DrawsBackground = false;
+            paddingText.WidthAnchor.ConstraintEqualToConstant(6).Active = true;
+            paddingText.Editable = false;
+            ApplyFontToControl(paddingText);
 
             // text field for version label
             NSTextField versionLabelText = new NSTextField();
@@ -98,7 +98,7 @@ namespace VisionExchangeApp.ViewControllers
             versionNumberText.WidthAnchor.ConstraintEqualToConstant(versionNumberText.Bounds.Width).Active = true;
             ApplyFontToControl(versionNumberText);
 
-            stackView.AddArrangedSubview(text1);
+            stackView.AddArrangedSubview(paddingText);
             stackView.AddArrangedSubview(versionLabelText);
             stackView.AddArrangedSubview(versionNumberText);
 

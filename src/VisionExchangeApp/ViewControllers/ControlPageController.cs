@@ -194,7 +194,7 @@ namespace VisionExchangeApp.ViewControllers
             WebView.EvaluateJavaScript($"window['VEApp'].sidemenu.{function};", null);
         }
 
-        private void AddScriptHanlders()
+        private void AddScriptHandlers()
         {
         }
 

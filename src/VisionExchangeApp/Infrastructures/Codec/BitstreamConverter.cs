@@ -13,7 +13,7 @@ namespace VisionExchangeApp.Infrastructures.Codec
         // The returned pointer points into this data: it stays alive until the next conversion.
         private static NSMutableData Output { get; set; }
 
-        public static void DeleteOuptut()
+        public static void DeleteOutput()
         {
             var basePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
             var filePath = $"{basePath}/Documents/{OutputName}";
@@ -46,7 +46,7 @@ namespace VisionExchangeApp.Infrastructures.Codec
             return isKeyframe;
         }
 
-        private static void InsertAUDeliminter(NSMutableData mutableData, bool isIFrame)
+        private static void InsertAUDelimiter(NSMutableData mutableData, bool isIFrame)
         {
             if (isIFrame)
             {
@@ -64,24 +64,24 @@ namespace VisionExchangeApp.Infrastructures.Codec
             format.GetH264ParameterSet(0, out var parameterSetCount, out var nalUnitHeaderLength, out var error);
             for (int i = 0; i < parameterSetCount; i++)
             {
-                var bParameterSet = format.GetH264ParameterSet((nuint) i, out var parameterSetCount_2,
+                var parameterSet = format.GetH264ParameterSet((nuint) i, out var parameterSetCount_2,
                     out var nalUnitHeaderLength_2, out var error_2);
 
                 // AppendBytes()method makes a copy of the data
                 mutableData.AppendBytes(new byte[] {0x00, 0x00, 0x00, 0x01});
-                mutableData.AppendBytes(bParameterSet);
+                mutableData.AppendBytes(parameterSet);
             }
         }
 
         private static byte[] GetDataArray(CMSampleBuffer sampleBuffer)
         {
             var blockBuffer = sampleBuffer.GetDataBuffer();
-            var ptrToPtr = IntPtr.Zero;
+            var dataPointer = IntPtr.Zero;
             nuint length = 0, totalLength = 0;
-            blockBuffer.GetDataPointer(0, out length, out totalLength, ref ptrToPtr);
+            blockBuffer.GetDataPointer(0, out length, out totalLength, ref dataPointer);
             var srcBytes = new byte[(ulong) totalLength];
 
-            Marshal.Copy(ptrToPtr, srcBytes, 0, srcBytes.Length);
+            Marshal.Copy(dataPointer, srcBytes, 0, srcBytes.Length);
             return srcBytes;
         }
 
@@ -113,9 +113,9 @@ namespace VisionExchangeApp.Infrastructures.Codec
         private static void CreateHexDump(byte[] data, string filename)
         {
             var basePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
-            var fs = new BinaryWriter(new FileStream($"{basePath}/Documents/{filename}", FileMode.Append));
-            fs.Write(data);
-            fs.Close();
+            var writer = new BinaryWriter(new FileStream($"{basePath}/Documents/{filename}", FileMode.Append));
+            writer.Write(data);
+            writer.Close();
         }
         
         private static void LogSampleBuffer(CMSampleBuffer buffer)

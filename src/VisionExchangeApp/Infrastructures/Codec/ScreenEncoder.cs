@@ -163,7 +163,7 @@ namespace VisionExchangeApp.Infrastructures.Codec
 				double frameRateFrame = (double)frameRate / _setting.FrameRate;
 				try
 				{
-					var cgImage = CreateSreenImage();
+					var cgImage = CreateScreenImage();
 					if(_updateRequest)
 					{
 						ApplySettingsToEncoder();
@@ -201,7 +201,7 @@ namespace VisionExchangeApp.Infrastructures.Codec
 			}
 		}
 
-		private CGImage CreateSreenImage()
+		private CGImage CreateScreenImage()
 		{
 			IntPtr handle = IntPtr.Zero;
 			try
@@ -219,21 +219,21 @@ namespace VisionExchangeApp.Infrastructures.Codec
 		}
 		private CVPixelBuffer ConvertToCVPixelBuffer(CGImage cgImage)
 		{
-			CVPixelBuffer cbuffer = new CVPixelBuffer(cgImage.Width, cgImage.Height, CVPixelFormatType.CV32ARGB,
+			CVPixelBuffer pixelBuffer = new CVPixelBuffer(cgImage.Width, cgImage.Height, CVPixelFormatType.CV32ARGB,
 				new CVPixelBufferAttributes()
 				{
 					CGImageCompatibility = true,
 					CGBitmapContextCompatibility = true
 				});
-			cbuffer.Lock(0);
-			using (var bitmapContext = new CGBitmapContext(cbuffer.GetBaseAddress(0), cgImage.Width, cgImage.Height,
+			pixelBuffer.Lock(0);
+			using (var bitmapContext = new CGBitmapContext(pixelBuffer.GetBaseAddress(0), cgImage.Width, cgImage.Height,
 				cgImage.BitsPerComponent, cgImage.Width * 4, cgImage.ColorSpace, cgImage.AlphaInfo))
 			{
 				var rect = new CGRect(0, 0, cgImage.Width, cgImage.Height);
 				bitmapContext.DrawImage(rect, cgImage);
 			}
-			cbuffer.Unlock(0);
-			return cbuffer;
+			pixelBuffer.Unlock(0);
+			return pixelBuffer;
 		}
 
 		private static class NativeMethods

@@ -7,7 +7,7 @@ namespace VisionExchangeApp.Infrastructures.Rtp
     {
         public RtpTransmitter()
         {
-            InitializeRtpTransmittrBase();
+            InitializeRtpTransmitterBase();
         }
 
 		protected override void OnCreateRtpTransmitter(ref IntPtr transmitter, ref RtpTransmitterCallbacks callbacks)

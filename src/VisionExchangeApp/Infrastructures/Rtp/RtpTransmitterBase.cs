@@ -47,7 +47,7 @@ namespace VisionExchangeApp.Infrastructures.Rtp
 
 		public event EventHandler KeyFrameRequested;
 
-		protected void InitializeRtpTransmittrBase()
+		protected void InitializeRtpTransmitterBase()
 		{
 			lock (_moduleLock)
 			{
