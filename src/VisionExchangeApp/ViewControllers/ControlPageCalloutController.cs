@@ -112,7 +112,7 @@ namespace VisionExchangeApp.ViewControllers
             {
                 if (!view.Hidden)
                 {
-                    width = (nfloat)Math.Max((double)width, (double)view.Bounds.Width);
+                    width = (nfloat)Math.Max(width, view.Bounds.Width);
                 }
             }
             return width;

@@ -128,7 +128,7 @@ namespace VisionExchangeApp.ViewControllers
         [Export("OnCalloutAction:")]
         public void OnCalloutAction(NSNotification n)
         {
-            string action = (string)(n.UserInfo["command"] as NSString);
+            string action = n.UserInfo["command"] as NSString;
             if (PageState.Value == ControllerPageState.History || PageState.Value == ControllerPageState.Contacts)
             {
                 CallControllerPageFunction(action);
@@ -167,7 +167,7 @@ namespace VisionExchangeApp.ViewControllers
             {
                 controller.CalloutState.Value = ControlPageCalloutController.ECalloutState.Neutral;
             }
-            controller.ShowVideoConferencing = _systemType == SystemType.VE1 && (PageState.Value == ControllerPageState.Meeting || PageState.Value == default(ControllerPageState) || PageState.Value == ControllerPageState.Snapshot || PageState.Value == ControllerPageState.Whiteboard);
+            controller.ShowVideoConferencing = _systemType == SystemType.VE1 && (PageState.Value == ControllerPageState.Meeting || PageState.Value == ControllerPageState.Annotation || PageState.Value == ControllerPageState.Snapshot || PageState.Value == ControllerPageState.Whiteboard);
 
         }
 

@@ -121,7 +121,7 @@ namespace VisionExchangeApp.ViewControllers
 
             ScrollView.DocumentView = contentView;
             var documentsView = ScrollView.DocumentView as NSView;
-            ((NSView)ScrollView.DocumentView).ScrollPoint(new CGPoint(0, documentsView.Frame.GetMaxY() - ScrollView.ContentView.Bounds.Height));
+            documentsView.ScrollPoint(new CGPoint(0, documentsView.Frame.GetMaxY() - ScrollView.ContentView.Bounds.Height));
         }
 
         private async void RefreshFileList()
@@ -182,7 +182,7 @@ namespace VisionExchangeApp.ViewControllers
                 {
                     iconImage.Image = new NSImage("icon_download_progress.png");
                 }
-                DownloadProgressPercentage = (((double)DownloadedCount) / ((double)toDownloadCount)) * 100.0;
+                DownloadProgressPercentage = (double)DownloadedCount / toDownloadCount * 100.0;
             });
         }
 
@@ -196,7 +196,7 @@ namespace VisionExchangeApp.ViewControllers
             if (EnabledCount == 0)
             {
                 DownloadButton.Enabled = false;
-                SelectAllButton.State = 0;
+                SelectAllButton.State = NSCellStateValue.Off;
             }
             else
             {

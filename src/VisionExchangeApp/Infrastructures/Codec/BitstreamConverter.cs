@@ -31,7 +31,7 @@ namespace VisionExchangeApp.Infrastructures.Codec
         {
             var srcBytes = new byte[(int) mutableData.Length];
             Marshal.Copy(mutableData.Bytes, srcBytes, 0, (int) mutableData.Length);
-            CreateHexDump(srcBytes, "screenRecord.h264");
+            CreateHexDump(srcBytes, OutputName);
         }
 
         private static bool IsIFrame(CMSampleBuffer sampleBuffer)
@@ -64,8 +64,7 @@ namespace VisionExchangeApp.Infrastructures.Codec
             format.GetH264ParameterSet(0, out var parameterSetCount, out var nalUnitHeaderLength, out var error);
             for (int i = 0; i < parameterSetCount; i++)
             {
-                var parameterSet = format.GetH264ParameterSet((nuint) i, out var parameterSetCount_2,
-                    out var nalUnitHeaderLength_2, out var error_2);
+                var parameterSet = format.GetH264ParameterSet((nuint) i, out _, out _, out _);
 
                 // AppendBytes()method makes a copy of the data
                 mutableData.AppendBytes(new byte[] {0x00, 0x00, 0x00, 0x01});
@@ -79,7 +78,7 @@ namespace VisionExchangeApp.Infrastructures.Codec
             var dataPointer = IntPtr.Zero;
             nuint length = 0, totalLength = 0;
             blockBuffer.GetDataPointer(0, out length, out totalLength, ref dataPointer);
-            var srcBytes = new byte[(ulong) totalLength];
+            var srcBytes = new byte[totalLength];
 
             Marshal.Copy(dataPointer, srcBytes, 0, srcBytes.Length);
             return srcBytes;

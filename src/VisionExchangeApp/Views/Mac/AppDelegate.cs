@@ -67,8 +67,7 @@ namespace VisionExchangeApp.Views.Mac
                     InternetConnectionChecker.StopCheck();
 
                     // Show error alert
-                    var c = e as ConnectionClosedEventArgs;
-                    if (c.Message == ConnectionClosedMessageType.Closed)
+                    if (e.Message == ConnectionClosedMessageType.Closed)
                     {
                         var alert = new NSAlert()
                         {
@@ -78,7 +77,7 @@ namespace VisionExchangeApp.Views.Mac
                         };
                         alert.RunModal();
                     }
-                    else if (c.Message == ConnectionClosedMessageType.Lost)
+                    else if (e.Message == ConnectionClosedMessageType.Lost)
                     {
                         var alert = new NSAlert()
                         {
