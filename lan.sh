@@ -1,5 +1,5 @@
 #!/bin/sh
-# Runs a command inside the project's own network namespace (PLAN.md, "Network"):
+# Runs a command inside the project's own network namespace:
 # loopback with multicast, a veth pair up, and no route out.
 NS=veapp
 if ! ip netns list | grep -qw "$NS"; then
