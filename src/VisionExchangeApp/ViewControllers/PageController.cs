@@ -48,14 +48,14 @@ namespace VisionExchangeApp.ViewControllers
 		: base(handle)
 		{
 			// 属性を取得する
-			foreach (PropertyInfo notation in GetType().GetProperties())
+			foreach (PropertyInfo property in GetType().GetProperties())
 			{
 				// ImportFromContainer属性の有無を確かめる
-				IEnumerable<object> attributes = notation.GetCustomAttributes(typeof(ImportFromContainer), true);
+				IEnumerable<object> attributes = property.GetCustomAttributes(typeof(ImportFromContainer), true);
 				if (attributes.Any())
 				{
 					// DIコンテナから別オブジェクトを探し出してプロパティに代入する
-					notation.SetValue(this, DIContainer.Resolve(notation.PropertyType));
+					property.SetValue(this, DIContainer.Resolve(property.PropertyType));
 				}
 			}
 			SetFontName();
@@ -102,15 +102,15 @@ namespace VisionExchangeApp.ViewControllers
 				return;
 			}
 
-			foreach (var obj in view.Subviews)
+			foreach (var subview in view.Subviews)
 			{
-				if (obj.IsKindOfClass(new ObjCRuntime.Class("NSControl"))
-					&& !obj.IsKindOfClass(new ObjCRuntime.Class("NSComboBox")))
+				if (subview.IsKindOfClass(new ObjCRuntime.Class("NSControl"))
+					&& !subview.IsKindOfClass(new ObjCRuntime.Class("NSComboBox")))
 				{
-					ApplyFontToControl(obj as NSControl);
+					ApplyFontToControl(subview as NSControl);
 				}
 
-				ApplyFont(obj);
+				ApplyFont(subview);
 			}
 		}
 
