@@ -204,7 +204,7 @@ namespace VisionExchangeApp.ViewControllers
 
 
 			// Show panel info
-			SetPanelOptions 		();
+			SetPanelOptions ();
 
 		}
 
